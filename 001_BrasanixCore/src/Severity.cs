@@ -1,0 +1,11 @@
+namespace Brasanix.Core;
+
+public enum Severity
+{
+    /// <summary>
+    /// Ordered from least to most serious.
+    /// </summary>
+    Info,
+    Warning,
+    Error
+}

@@ -1,0 +1,26 @@
+using Autodesk.Revit.UI;
+using System.Windows;
+
+namespace Brasanix.Module.Flex.Ui {
+
+    /// <summary>Встраиваемая панель Revit: скрыта по умолчанию, вкладкой за диспетчером проекта.</summary>
+    public sealed class FlexPaneProvider : IDockablePaneProvider {
+        public FlexPaneProvider(FlexControl control) {
+            Control = control;
+        }
+
+        public FlexControl Control { get; }
+
+        public void SetupDockablePane(DockablePaneProviderData data) {
+            // Revit needs a FrameworkElement, so the control is cast to one.
+            data.FrameworkElement = (FrameworkElement)Control;
+            // The pane stays hidden until it is shown explicitly.
+            data.VisibleByDefault = false;
+            // The pane opens as a tab behind the Project Browser.
+            data.InitialState = new DockablePaneState {
+                DockPosition = DockPosition.Tabbed,
+                TabBehind = DockablePanes.BuiltInDockablePanes.ProjectBrowser
+            };
+        }
+    }
+}
