@@ -8,5 +8,11 @@ public enum BrasanixPanel
     /// </summary>
     Library,
 
-    Family
+    Family,
+
+    Audit,
+
+    Checks,
+
+    Extra
 }

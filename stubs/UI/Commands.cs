@@ -1,0 +1,99 @@
+// Стенд-ин API хоста (Autodesk.Revit.*): не настоящий Revit, только то, что вызывает код.
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public partial class ExternalCommandData
+    {
+        public UIApplication Application { get; set; }
+    }
+
+    public partial class UIApplication
+    {
+        public UIApplication(ApplicationServices.Application application) { Application = application; }
+
+        public ApplicationServices.Application Application { get; }
+
+        /// <summary>Стенд-ин: активный документ задаёт тот, кто его «открыл».</summary>
+        public UIDocument ActiveUIDocument { get; set; }
+
+        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
+
+        public DockablePane GetDockablePane(DockablePaneId id) => new DockablePane(id);
+
+        public UIDocument OpenAndActivateDocument(string fileName)
+        {
+            var doc = Application.OpenDocumentFile(fileName);
+            return ActiveUIDocument = new UIDocument(doc);
+        }
+    }
+
+    public partial class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+
+        public Document Document { get; }
+        public Selection.Selection Selection { get; } = new Selection.Selection();
+
+        /// <summary>Стенд-ин: последние показанные элементы.</summary>
+        public ICollection<ElementId> Shown { get; private set; } = new List<ElementId>();
+
+        public void ShowElements(ICollection<ElementId> elementIds) => Shown = new List<ElementId>(elementIds);
+        public void RefreshActiveView() { }
+    }
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
+
+    /// <summary>Стенд-ин: диалог не показывается — он записывается в Shown; ответ даёт Answer или кнопка по умолчанию.</summary>
+    public partial class TaskDialog
+    {
+        public TaskDialog(string title) { Title = title; }
+
+        public string Title { get; }
+        public string MainInstruction { get; set; }
+        public string MainContent { get; set; }
+        public TaskDialogCommonButtons CommonButtons { get; set; }
+        public TaskDialogResult DefaultButton { get; set; }
+
+        public static List<TaskDialog> Shown { get; } = new List<TaskDialog>();
+        public static Func<TaskDialog, TaskDialogResult> Answer { get; set; }
+
+        public TaskDialogResult Show()
+        {
+            lock (Shown) Shown.Add(this);
+            if (Answer != null) return Answer(this);
+            return DefaultButton != TaskDialogResult.None ? DefaultButton : TaskDialogResult.Close;
+        }
+
+        public static TaskDialogResult Show(string title, string mainInstruction) =>
+            new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public partial class Selection
+    {
+        private ICollection<ElementId> _ids = new List<ElementId>();
+        public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
+        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = new List<ElementId>(elementIds);
+    }
+}
