@@ -33,7 +33,7 @@ public sealed class ProjectFamilies
     {
         RevitVersion = versionNumber;
         HasDocument = document != null;
-        DocumentTitle = document != null ? RevitHelpers.SafeTitle(document) : string.Empty;
+        DocumentTitle = document != null ? RevitHelpers.SafeTitle(document) ?? string.Empty : string.Empty;
 
         var loaded = new List<DocumentFamily>();
         if (document != null)
@@ -44,7 +44,7 @@ public sealed class ProjectFamilies
                 var item = new DocumentFamily
                 {
                     Id = RevitHelpers.IdValue(family.Id),
-                    Name = RevitHelpers.SafeName(family),
+                    Name = RevitHelpers.SafeName(family) ?? string.Empty,
                     Category = family.FamilyCategory?.Name ?? string.Empty,
                     // Системные и созданные на месте правке не поддаются — файла за ними нет.
                     Editable = family.IsEditable && !family.IsInPlace,
@@ -52,6 +52,7 @@ public sealed class ProjectFamilies
                         .Select(id => document.GetElement(id))
                         .Where(e => e != null)
                         .Select(RevitHelpers.SafeName)
+                        .Where(n => n != null)
                         .OrderBy(n => n, StringComparer.CurrentCulture)
                         .ToList(),
                 };
@@ -66,7 +67,7 @@ public sealed class ProjectFamilies
                     var symbol = instance.Symbol;
                     if (symbol?.Family == null || !byId.TryGetValue(RevitHelpers.IdValue(symbol.Family.Id), out var owner)) continue;
                     owner.Placed++;
-                    var typeName = RevitHelpers.SafeName(symbol);
+                    var typeName = RevitHelpers.SafeName(symbol) ?? string.Empty;
                     owner.PlacedByType[typeName] = owner.PlacedByType.TryGetValue(typeName, out var count) ? count + 1 : 1;
                 }
             }

@@ -1,3 +1,4 @@
+using System.IO;
 using OpenMcdf;
 
 namespace Brasanix.Module.Library.Engine;
