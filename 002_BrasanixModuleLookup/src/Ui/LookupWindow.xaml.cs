@@ -551,8 +551,8 @@ public partial class LookupWindow : Window, IBrasanixSheet
             .Select(p => new ProblemRow
             {
                 Problem = p,
-                Sign = p.Sev == Severity.Error ? "!" : p.Sev == Severity.Warn ? "▲" : "i",
-                SignBrush = Brush(p.Sev == Severity.Error ? "SevError" : p.Sev == Severity.Warn ? "SevWarn" : "SevInfo"),
+                Sign = p.Sev == Severity.Error ? "!" : p.Sev == Severity.Warning ? "▲" : "i",
+                SignBrush = Brush(p.Sev == Severity.Error ? "SevError" : p.Sev == Severity.Warning ? "SevWarn" : "SevInfo"),
                 Text = p.Text,
                 Where = p.Where,
                 IsError = p.Sev == Severity.Error
