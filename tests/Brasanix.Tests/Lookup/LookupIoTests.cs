@@ -9,7 +9,7 @@ public class LookupIoTests
 {
     const string Pipes = ",D##length##millimeters,Марка##other##\r\nØ20,20.000,\"лёгкая, ГОСТ\"\r\nØ25,25.50,A\r\n";
 
-    internal static Document NewFamily() => new Document();
+    internal static Document NewFamily() => Document.NewFamily("Семейство");
 
     static Document WithTables(params (string Name, string Csv)[] tables)
     {
