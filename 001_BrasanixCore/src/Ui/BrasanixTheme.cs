@@ -105,7 +105,22 @@ public static class BrasanixTheme
             foreach (var w in Live) if (ReferenceEquals(w.Target, res)) { Apply(res, Dark); return; }
             Live.Add(new WeakReference(res));
         }
+        Shared(res);
         Apply(res, Dark);
+    }
+
+    /// <summary>
+    /// Общие стили и шрифты (Ico, IconBtn, Ctx, FUi…) подмешиваются в словарь окна один раз;
+    /// ключи самого окна главнее подмешанных.
+    /// </summary>
+    private static void Shared(ResourceDictionary res)
+    {
+        try
+        {
+            foreach (var d in res.MergedDictionaries) if (d is BrasanixStyles) return;
+            res.MergedDictionaries.Add(new BrasanixStyles());
+        }
+        catch (Exception e) { BrasanixLog.Write("theme: общие стили не подключились — " + e.Message); }
     }
 
     public static void Repaint()
