@@ -26,6 +26,8 @@ public class LookupModule : IBrasanixModule
         if (document is not Document doc || !doc.IsFamilyDocument) return;
         var window = new LookupWindow(doc, string.IsNullOrEmpty(argument) ? null : argument);
         BrasanixTheme.Register(window.Resources);
+        // UIApplication мост не передаёт — владелец окна главное окно процесса
+        RevitWindow.SetOwner(window, RevitWindow.MainWindow(null));
         window.ShowDialog();
     }
 }
