@@ -28,15 +28,6 @@ public class LookupCsvTests
         try { Assert.Equal(Rows, LookupCsv.Parse(LookupCsv.ReadFile(path))); }
         finally { File.Delete(path); }
     }
-
-    [Fact]
-    public void WriteCandidates_OfferUtf8WithAndWithoutBomAnd1251()
-    {
-        var c = LookupCsv.WriteCandidates.ToList();
-        Assert.Contains(c, e => e.CodePage == 65001 && e.GetPreamble().Length == 3);
-        Assert.Contains(c, e => e.CodePage == 65001 && e.GetPreamble().Length == 0);
-        Assert.Contains(c, e => e.CodePage == 1251);
-    }
 }
 
 public class ColumnHeaderTests

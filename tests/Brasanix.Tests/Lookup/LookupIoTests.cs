@@ -83,4 +83,21 @@ public class LookupIoTests
         Assert.Equal("99", back.Single(t => t.Name == "A").Rows[0][1]);
         Assert.Equal(new[] { "Строка 1", "0" }, back.Single(t => t.Name == "Новая").Rows.Single());
     }
+
+    [Fact]
+    public void Apply_RolledBackByRevit_LeavesTheFamilyAsItWas()
+    {
+        var doc = WithTables(("R", Pipes));
+        var t = LookupIo.Read(doc).Tables.Single();
+        t.Rows[0][1] = "99";
+        doc.PostFailure(FailureSeverity.Warning, "мелочь");
+        doc.PostFailure(FailureSeverity.Error, "Ограничения не выполняются");
+
+        var res = LookupIo.Apply(doc, new List<LookupTable> { t });
+
+        Assert.Equal((true, 0), (res.RolledBack, res.Written));
+        Assert.Contains("Ограничения не выполняются", res.Summary);
+        Assert.DoesNotContain("мелочь", res.Summary);
+        Assert.Equal("20", LookupIo.Read(doc).Tables.Single().Rows[0][1]);
+    }
 }
