@@ -94,11 +94,21 @@ namespace Autodesk.Revit.UI
 
     public partial class UIDocument
     {
-        /// <summary>Стенд-ин: пользователь ставит один экземпляр и жмёт Esc.</summary>
+        /// <summary>Стенд-ин: пользователь ставит один экземпляр и выходит по Esc — как в Revit, исключением.</summary>
         public void PromptForFamilyInstancePlacement(Autodesk.Revit.DB.FamilySymbol familySymbol)
         {
             if (familySymbol == null || !familySymbol.IsActive) throw new ArgumentException("Типоразмер не активен");
             Document.Add(new Autodesk.Revit.DB.FamilyInstance { Symbol = familySymbol, Category = familySymbol.Category, Name = familySymbol.Name });
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("Размещение прервано пользователем");
         }
+    }
+}
+
+namespace Autodesk.Revit.Exceptions
+{
+    /// <summary>Пользователь прервал операцию (Esc).</summary>
+    public partial class OperationCanceledException : Exception
+    {
+        public OperationCanceledException(string message) : base(message) { }
     }
 }

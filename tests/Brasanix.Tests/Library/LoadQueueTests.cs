@@ -58,6 +58,25 @@ public class LoadQueueTests
     }
 
     [Fact]
+    public void Load_and_place_activates_the_chosen_type_and_places_it()
+    {
+        var app = new Application();
+        var project = app.Open(new Document("Проект", false));
+        var ui = new UIApplication(app) { ActiveUIDocument = new UIDocument(project) };
+        FamilyFile(app, "Дверь", "900", "800");
+        var queue = new LoadQueue();
+        var placed = false;
+        queue.Placed = () => placed = true;
+
+        Run(ui, queue, new LoadRequest { Path = "/lib/Дверь.rfa", Name = "Дверь", PlaceAfterLoad = true, TypeNames = { "800" } });
+
+        var instance = Assert.Single(project.Elements.OfType<FamilyInstance>());
+        Assert.Equal("800", instance.Symbol.Name);
+        Assert.True(instance.Symbol.IsActive);
+        Assert.True(placed);
+    }
+
+    [Fact]
     public void Without_a_document_requests_come_back_failed()
     {
         var app = new Application();
