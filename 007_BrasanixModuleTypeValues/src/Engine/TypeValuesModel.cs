@@ -14,7 +14,7 @@ public sealed class TypeParam
     public string Name = string.Empty;
     public string Group = "Прочее";
     public int GroupRank = int.MaxValue;
-    public BrasanixParamKind Kind = BrasanixParamKind.Unknown;
+    public BrasanixParamKind Kind = BrasanixParamKind.Other;
     public string Unit = string.Empty;
     public bool IsInstance;
     public bool IsShared;
@@ -278,7 +278,7 @@ public static class TypeValuesRead
         if (info.ByFormula) { info.Locked = "Значение ведёт формула"; return; }
         if (info.IsReporting) { info.Locked = "Отчётный параметр: значение приходит из геометрии"; return; }
         if (BrasanixFamilyRead.IsReadOnly(p)) { info.Locked = "Только для чтения"; return; }
-        if (info.Kind == BrasanixParamKind.Unknown) info.Locked = "Тип значения таблица не правит";
+        if (info.Kind == BrasanixParamKind.Other) info.Locked = "Тип значения таблица не правит";
     }
 
     private static TypeValuesRow ReadType(FamilyType type, List<KeyValuePair<FamilyParameter, TypeParam>> parameters, BrasanixUnits units)

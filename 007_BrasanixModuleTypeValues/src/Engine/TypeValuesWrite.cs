@@ -201,14 +201,14 @@ public static class TypeValuesWrite
             case BrasanixParamKind.Length:
             case BrasanixParamKind.Angle:
             case BrasanixParamKind.Area:
-            case BrasanixParamKind.Volume:
+            case BrasanixParamKind.Number:
                 var v = TypeNumber.Parse(text)
                     ?? throw new InvalidOperationException("Значение не число");
                 // The typed number is in display units and is multiplied into internal units, for
                 // example 1500 with a factor of 0.001 writes 1.5.
                 fm.Set(parameter, v * info.ToInternal);
                 break;
-            case BrasanixParamKind.Number:
+            case BrasanixParamKind.Integer:
                 var n = TypeNumber.Parse(text)
                     ?? throw new InvalidOperationException("Значение не целое число");
                 // Integers are rounded, so 2.5 becomes 2 under the default banker's rounding.

@@ -119,7 +119,7 @@ public sealed class ValueCell : INotifyPropertyChanged
         var clean = (text ?? string.Empty).Trim();
         switch (Param.Kind)
         {
-            case BrasanixParamKind.Flag:
+            case BrasanixParamKind.YesNo:
                 var flag = TypeNumber.ParseFlag(clean);
                 if (flag == null) { Fail(clean, "Значение не «Да» и не «Нет»"); return false; }
                 Text = TypeNumber.Flag(flag.Value);
@@ -162,7 +162,7 @@ public sealed class ValueCell : INotifyPropertyChanged
         if (Locked) return false;
         switch (Param.Kind)
         {
-            case BrasanixParamKind.Flag: Text = TypeNumber.Flag(false); return true;
+            case BrasanixParamKind.YesNo: Text = TypeNumber.Flag(false); return true;
             case BrasanixParamKind.Choice: Text = "(нет)"; return true;
             case BrasanixParamKind.Text: Text = string.Empty; return true;
             default: Text = TypeNumber.Text(0); return true;

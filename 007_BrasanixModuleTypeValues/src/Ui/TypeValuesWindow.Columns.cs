@@ -110,7 +110,7 @@ public partial class TypeValuesWindow
 
     private DataGridColumn Column(string path, TypeParam param)
     {
-        if (param.Kind == BrasanixParamKind.Flag)
+        if (param.Kind == BrasanixParamKind.YesNo)
         {
             // Read-only in the grid; toggling goes through the click and Space handlers so each
             // toggle gets an undo step.

@@ -179,7 +179,7 @@ public partial class TypeValuesWindow
         {
             var cell = CurrentCell();
             // Locked yes/no cells are never toggled.
-            if (cell is { Param.Kind: BrasanixParamKind.Flag, Locked: false })
+            if (cell is { Param.Kind: BrasanixParamKind.YesNo, Locked: false })
             {
                 Push();
                 cell.Flag = !cell.Flag;
@@ -325,7 +325,7 @@ public partial class TypeValuesWindow
         // The name column gives -1 and therefore no cell.
         var index = Index(cell.Column);
         var value = index >= 0 ? row[index] : null;
-        if (value is { Param.Kind: BrasanixParamKind.Flag, Locked: false })
+        if (value is { Param.Kind: BrasanixParamKind.YesNo, Locked: false })
         {
             Push();
             value.Flag = !value.Flag;
