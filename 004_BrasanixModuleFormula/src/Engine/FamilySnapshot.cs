@@ -226,7 +226,7 @@ namespace Brasanix.Module.Formula.Engine
             };
             info.Kind  = BrasanixFamilyRead.KindOf(p);
             info.Group = BrasanixParamGroups.LabelOf(def);
-            if (info.Kind == BrasanixParamKind.Int) info.Unit = "";
+            if (info.Kind == BrasanixParamKind.Integer) info.Unit = "";
             return info;
         }
 

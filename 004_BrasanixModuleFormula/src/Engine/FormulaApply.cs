@@ -182,9 +182,9 @@ namespace Brasanix.Module.Formula.Engine
                 case Brasanix.Core.BrasanixParamKind.Length:   return SpecTypeId.Length;
                 case Brasanix.Core.BrasanixParamKind.Angle:    return SpecTypeId.Angle;
                 case Brasanix.Core.BrasanixParamKind.Area:     return SpecTypeId.Area;
-                case Brasanix.Core.BrasanixParamKind.Yes_No:  return SpecTypeId.Boolean.YesNo;
-                case Brasanix.Core.BrasanixParamKind.Int:     return SpecTypeId.Int.Integer;
-                case Brasanix.Core.BrasanixParamKind.String:   return SpecTypeId.String.Text;
+                case Brasanix.Core.BrasanixParamKind.YesNo:   return SpecTypeId.Boolean.YesNo;
+                case Brasanix.Core.BrasanixParamKind.Integer: return SpecTypeId.Int.Integer;
+                case Brasanix.Core.BrasanixParamKind.Text:     return SpecTypeId.String.Text;
                 // Any other kind, including unknown ones, becomes a plain number.
                 default:                  return SpecTypeId.Number;
             }

@@ -99,7 +99,7 @@ namespace Brasanix.Module.Formula.Engine
                 case BrasanixParamKind.Area:
                     // Area is stored as length with Rank 2, so Width*Height can be added to it.
                     return new Val { Num = ToDouble(o), D = Dim.Length, Rank = 2 };
-                case BrasanixParamKind.Material: case BrasanixParamKind.Image:
+                case BrasanixParamKind.Choice:
                     return new Val { IsText = true, Str = o as string ?? "" };
                 default:
                     return new Val { Num = ToDouble(o) };
@@ -351,7 +351,7 @@ namespace Brasanix.Module.Formula.Engine
                     return new Val { IsText = true, Str = t.Text.Trim('"') };
                 case TokKind.Param:
                     if (t.Param == null) throw new FormulaError("Параметр не распознан", t.Start, t.Length);
-                    if (t.Param.Kind == BrasanixParamKind.Material)
+                    if (t.Param.Kind == BrasanixParamKind.Choice)
                         throw new FormulaError("«" + t.Param.Name + "» — материал или картинка, в формулах не участвует", t.Start, t.Length);
                     if (BrasanixParamKinds.IsOpaque(t.Param.Kind))
                         throw new FormulaError("«" + t.Param.Name + "» — тип значения, который редактор не считает", t.Start, t.Length) { Blind = true };
@@ -519,7 +519,7 @@ namespace Brasanix.Module.Formula.Engine
             if ((target?.Kind == BrasanixParamKind.YesNo) || v.IsBool) return v.Truth ? "Да" : "Нет";
             double x = v.Num;
             string suffix = "";
-            var kind = target != null ? target.Kind : BrasanixParamKind.Unknown;
+            var kind = target != null ? target.Kind : BrasanixParamKind.Other;
             switch (kind)
             {
                 case BrasanixParamKind.Length:

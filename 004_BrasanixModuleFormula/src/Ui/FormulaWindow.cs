@@ -598,7 +598,7 @@ public partial class FormulaWindow : Window
     private static readonly BrasanixParamKind[] NewKinds = new[]
     {
         BrasanixParamKind.Length, BrasanixParamKind.Number, BrasanixParamKind.Area,
-        BrasanixParamKind.Text, BrasanixParamKind.Yes_no,
+        BrasanixParamKind.Text, BrasanixParamKind.YesNo,
     };
 
     private void NewParam_Click(object sender, RoutedEventArgs e) => OpenNewParam();
@@ -2329,7 +2329,7 @@ public partial class FormulaWindow : Window
 
         var items = matches.Select(p => new AcItem
         {
-            Kind = p.Kind == BrasanixParamKind.Text ? "T" : p.Kind == BrasanixParamKind.Yes_no ? "?" : "#",
+            Kind = p.Kind == BrasanixParamKind.Text ? "T" : p.Kind == BrasanixParamKind.YesNo ? "?" : "#",
             Name = p.Name,
             Meta = Meta(p),
             Insert = "[" + p.Name + "]",
