@@ -14,8 +14,7 @@ namespace Brasanix.Module.Formula;
 /// </summary>
 [Transaction(TransactionMode.Manual)]
 [BrasanixCommand(BrasanixPanel.Family, "Формулы", Scope = BrasanixScope.Family,
-    Tooltip = "Редактор формул семейства с проверкой на лету",
-    Icon = "formula")]
+    Tooltip = "Редактор формул семейства с проверкой на лету")]
 public class FormulaCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
