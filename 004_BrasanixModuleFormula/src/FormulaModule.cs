@@ -21,6 +21,7 @@ public class FormulaModule : IBrasanixModule
         {
             var window = new FormulaWindow((Document)doc, param);
             BrasanixTheme.Register(window.Resources);
+            RevitWindow.SetOwner(window, (UIApplication)null);
             window.ShowDialog();
         });
 
