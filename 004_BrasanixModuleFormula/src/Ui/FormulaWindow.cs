@@ -1378,6 +1378,8 @@ public partial class FormulaWindow : Window
 
         BrasanixTheme.Changed += Theme_Changed;
         Closed += (s, e) => BrasanixTheme.Changed -= Theme_Changed;
+        // Тему регистрирует открывший окно уже после конструктора — цвета из кода перекрашиваются при показе.
+        Loaded += Theme_Changed;
     }
 
     private void Theme_Changed(object sender, EventArgs e)
