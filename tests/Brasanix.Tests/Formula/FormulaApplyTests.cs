@@ -9,7 +9,7 @@ public class FormulaApplyTests
 {
     private static FormulaEdit[] Edits() =>
     [
-        new FormulaEdit { Name = "Порог", Create = true, Kind = BrasanixParamKind.Length, Group = "Размеры", Now = "Ширина / 10" },
+        new FormulaEdit { Name = "Широкая", Create = true, Kind = BrasanixParamKind.YesNo, Group = "Размеры", Now = "Ширина > 700 мм" },
         new FormulaEdit { Name = "Площадь", Was = "Ширина * Высота", Now = "Ширина * 2 м" },
         new FormulaEdit { Name = "Отчётный", Now = "Ширина" },
         new FormulaEdit { Name = "Марка", Remove = true },
@@ -27,9 +27,9 @@ public class FormulaApplyTests
         Assert.False(string.IsNullOrEmpty(res.Failed[0].Error));
         Assert.Null(fm.get_Parameter("Отчётный").Formula);
         Assert.Equal("Ширина * 2 м", fm.get_Parameter("Площадь").Formula);
-        var sill = fm.get_Parameter("Порог");
-        Assert.Equal(("Ширина / 10", SpecTypeId.Length, GroupTypeId.Geometry),
-            (sill.Formula, sill.Definition.GetDataType(), sill.Definition.GetGroupTypeId()));
+        var wide = fm.get_Parameter("Широкая");
+        Assert.Equal(("Ширина > 700 мм", SpecTypeId.Boolean.YesNo, GroupTypeId.Geometry),
+            (wide.Formula, wide.Definition.GetDataType(), wide.Definition.GetGroupTypeId()));
         Assert.Null(fm.get_Parameter("Марка"));
         Assert.StartsWith("Записано правок: 3, из них новых параметров: 1, удалено: 1.", res.Summary);
     }
@@ -44,7 +44,7 @@ public class FormulaApplyTests
 
         Assert.True(res.RolledBack);
         Assert.Equal(0, res.Applied);
-        Assert.Null(doc.FamilyManager.get_Parameter("Порог"));
+        Assert.Null(doc.FamilyManager.get_Parameter("Широкая"));
         Assert.Equal("Ширина * Высота", doc.FamilyManager.get_Parameter("Площадь").Formula);
         Assert.NotNull(doc.FamilyManager.get_Parameter("Марка"));
         Assert.Contains("Семейство не перестраивается", res.Summary);
