@@ -46,6 +46,18 @@ public class TypeValuesCommand : IExternalCommand
         BrasanixUsage.Hit("type-values");
         try
         {
+            return Show();
+        }
+        catch (Exception x)
+        {
+            BrasanixLog.Write("значения типов: окно упало: " + x);
+            message = x.Message;
+            return Result.Failed;
+        }
+
+        // Окно — в своей функции: без WPF проверки выше работают, а сбой загрузки окна ловит catch.
+        Result Show()
+        {
             var window = new TypeValuesWindow(doc);
             BrasanixTheme.Register(window.Resources);
             RevitWindow.SetOwner(window, uiDoc);
@@ -53,12 +65,6 @@ public class TypeValuesCommand : IExternalCommand
             // Closing without applying reports Cancelled, so Revit treats the run as having
             // changed nothing.
             return window.Applied ? Result.Succeeded : Result.Cancelled;
-        }
-        catch (Exception x)
-        {
-            BrasanixLog.Write("значения типов: окно упало: " + x);
-            message = x.Message;
-            return Result.Failed;
         }
     }
 
