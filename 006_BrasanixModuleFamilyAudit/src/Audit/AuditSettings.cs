@@ -277,7 +277,7 @@ public sealed class AuditSettings
     /// <summary>Включённые проверки семейства.</summary>
     public List<string> FamilyCheckIds()
         => BrasanixRegistry.Checks
-            .Where(c => c.Meta.Scope == CheckScope.Family)
+            .Where(c => c.Meta.Scope == CheckScope.FamilyDocument)
             .Where(c => IsEnabled(c.Meta.Id))
             .OrderBy(c => c.Meta.Order)
             .Select(c => c.Meta.Id)

@@ -25,7 +25,7 @@ public static class FamilyAuditRun
     public static RunOptions Options()
         => new()
         {
-            Target = RunTarget.Auto,
+            Target = RunTarget.ActiveDocument,
             CheckIds = AuditSettings.Current.FamilyCheckIds(),
         };
 

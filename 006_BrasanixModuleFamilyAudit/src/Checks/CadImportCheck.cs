@@ -9,7 +9,7 @@ namespace Brasanix.Module.FamilyAudit.Checks;
 /// штриховки с каждым экземпляром.
 /// </summary>
 [BrasanixCheck("fam.cad.imported", "CAD внутри семейства",
-    Scope = CheckScope.Document,
+    Scope = CheckScope.FamilyDocument,
     Severity = Severity.Warning,
     Group = "Геометрия",
     Description = "Импортированные и связанные файлы CAD внутри семейства",

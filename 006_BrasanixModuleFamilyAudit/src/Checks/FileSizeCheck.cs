@@ -11,7 +11,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
     /// импортированный CAD и встроенные материалы смотрят соседние проверки.
     /// </summary>
     [BrasanixCheck("fam.file.oversize", "Вес файла выше порога",
-        Scope = CheckScope.ActiveDocument,
+        Scope = CheckScope.FamilyDocument,
         Severity = Severity.Warning,
         Group = "Файл",
         Description = "Файл семейства тяжелее заданного порога",

@@ -10,7 +10,7 @@ namespace Brasanix.Module.FamilyAudit.Checks;
 /// геометрия; каждую пробу откатываем.
 /// </summary>
 [BrasanixCheck("fam.flex.params", "Размерные параметры",
-    Scope = CheckScope.Document,
+    Scope = CheckScope.FamilyDocument,
     Severity = Severity.Warning,
     Group = "Флекс",
     Description = "Двигает размерные параметры по каждому типу и проверяет, перестраивается ли геометрия",
@@ -34,7 +34,7 @@ public class FlexParametersCheck : IBrasanixCheck
             ctx.Report("Флексить нечего: ни одного изменяемого размерного параметра",
                 $"Всего параметров {parameters.Count}. Мимо идут параметры с формулой, " +
                 "отчётные, только для чтения, нечисловые и с нулевым значением.",
-                Severity.Suggestion);
+                Severity.Info);
             return;
         }
 
@@ -112,14 +112,14 @@ public class FlexParametersCheck : IBrasanixCheck
                             // continue still reaches finally, so this try is rolled back too.
                             continue;
                         }
-                        Flex.ReportDifference(ctx, name, where, before, doc, flexedParameters: true);
+                        Flex.ReportDifference(ctx, name, where, before, doc, visibilityIsNews: true);
                     }
                     catch (Exception ex)
                     {
-                        // A rejected value is reported at the lower Suggestion level, while a
+                        // A rejected value is reported at the lower Info level, while a
                         // geometry failure is a Warning.
                         ctx.ReportObject(name, "Значение не принимается",
-                            $"{name} × {scale} на типе «{type.Name}»: {ex.Message}", Severity.Suggestion);
+                            $"{name} × {scale} на типе «{type.Name}»: {ex.Message}", Severity.Info);
                     }
                     finally
                     {
@@ -137,7 +137,7 @@ public class FlexParametersCheck : IBrasanixCheck
                    $"по {types.Count} типам — проб сделано {runs}",
             "Остальные не флексятся: формулы, отчётные, только для чтения, нечисловые и с нулевым значением. " +
             "Одинаковое значение параметра в разных типах пробуется один раз.",
-            Severity.Suggestion);
+            Severity.Info);
     }
 
     /// <summary>

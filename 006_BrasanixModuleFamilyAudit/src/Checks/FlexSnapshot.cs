@@ -123,7 +123,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
                     ctx.ReportObject(subject,
                         $"Геометрия меняет видимость: форм затронуто {hidden}",
                         what + ". Обычно это формула видимости, которая на крайнем значении даёт «нет», и деталь молча исчезает.",
-                        Severity.Critical);
+                        Severity.Error);
                 }
             }
             List<string> fresh = after.NewWarningsAgainst(before);

@@ -9,7 +9,7 @@ namespace Brasanix.Module.FamilyAudit.Checks;
 /// не перестраивается.
 /// </summary>
 [BrasanixCheck("fam.flex.types", "Переключение типов",
-    Scope = CheckScope.Document,
+    Scope = CheckScope.FamilyDocument,
     Severity = Severity.Warning,
     Group = "Флекс",
     Description = "Переключается на каждый тип и проверяет, перестраивается ли геометрия",
@@ -44,7 +44,7 @@ public class FlexTypesCheck : IBrasanixCheck
                 ctx.Report($"Флекс типов прерван: сломанных типов уже {brokenTypes}",
                     $"Проверено {i} типов из {types.Count}. " +
                     "Предел задаётся в настройках.",
-                    Severity.Suggestion);
+                    Severity.Info);
                 break;
             }
 
@@ -68,7 +68,7 @@ public class FlexTypesCheck : IBrasanixCheck
                     // back as well.
                     continue;
                 }
-                Flex.ReportDifference(ctx, type.Name, "Тип «" + type.Name + "»", before, doc, flexedParameters: false);
+                Flex.ReportDifference(ctx, type.Name, "Тип «" + type.Name + "»", before, doc, visibilityIsNews: false);
             }
             catch (Exception ex)
             {

@@ -17,8 +17,8 @@ internal static class Geometry
 }
 
 [BrasanixCheck("fam.geometry.material", "Материал не параметризован",
-    Scope = CheckScope.Document,
-    Severity = Severity.Suggestion,
+    Scope = CheckScope.FamilyDocument,
+    Severity = Severity.Info,
     Group = "Геометрия",
     Description = "Материал задан «По категории» и не выведен в параметр",
     Order = 120)]
@@ -71,8 +71,8 @@ public class MaterialCheck : IBrasanixCheck
 /// Ищет семейства, у которых ни одна форма не скрыта ни на одном уровне детализации.
 /// </summary>
 [BrasanixCheck("fam.geometry.detail-level", "Детализация не используется",
-    Scope = CheckScope.Document,
-    Severity = Severity.Suggestion,
+    Scope = CheckScope.FamilyDocument,
+    Severity = Severity.Info,
     Group = "Геометрия",
     Description = "Вся геометрия видна на всех трёх уровнях детализации",
     Order = 135)]
@@ -111,8 +111,8 @@ public class DetailLevelCheck : IBrasanixCheck
 }
 
 [BrasanixCheck("fam.materials.unused", "Неиспользуемые материалы",
-    Scope = CheckScope.Document,
-    Severity = Severity.Suggestion,
+    Scope = CheckScope.FamilyDocument,
+    Severity = Severity.Info,
     Group = "Геометрия",
     Description = "Материал загружен в семейство, но не назначен ни одной форме",
     Fix = "fam.fix.remove-materials", Order = 130)]

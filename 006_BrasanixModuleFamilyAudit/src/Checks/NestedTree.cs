@@ -61,8 +61,8 @@ namespace Brasanix.Module.FamilyAudit.Checks {
     }
 
     [BrasanixCheck("fam.nested.audit", "Вложенные семейства",
-        Group = "Вложенные", Scope = CheckScope.Family, Order = 200,
-        Severity = Core.Severity.Notice,
+        Group = "Вложенные", Scope = CheckScope.FamilyDocument, Order = 200,
+        Severity = Core.Severity.Info,
         Description = "Обходит дерево вложенных семейств: CAD внутри, лишние параметры, предупреждения и загруженное впустую")]
     public class NestedFamiliesCheck : IBrasanixCheck {
         public void Run(CheckContext ctx) {

@@ -234,7 +234,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
                 case BrasanixParamKind.Integer: return "целое";
                 case BrasanixParamKind.YesNo: return "да/нет";
                 case BrasanixParamKind.Text: return "текст";
-                case BrasanixParamKind.ElementId: return "материал/тип";
+                case BrasanixParamKind.Choice: return "материал/тип";
                 default: return "прочее";
             }
         }

@@ -13,7 +13,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
     /// в отчёте неотличим — и заполнят одну из двух.
     /// </summary>
     [BrasanixCheck("fam.params.shared-guid", "Общий параметр не из ФОП",
-        Scope = CheckScope.Family, Severity = Severity.Error, Group = "Параметры",
+        Scope = CheckScope.FamilyDocument, Severity = Severity.Error, Group = "Параметры",
         Description = "Идентификатор общего параметра сверяется с файлами общих параметров",
         Order = 65)]
     public class SharedParameterCheck : IBrasanixCheck

@@ -11,7 +11,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
 {
     /// <summary>Семейство без единого типа: в проект встанет безымянный вариант — ни выбрать, ни отличить в спецификации.</summary>
     [BrasanixCheck("fam.types.none", "Нет ни одного типа",
-        Scope = CheckScope.Family, Severity = Severity.Error, Group = "Типы",
+        Scope = CheckScope.FamilyDocument, Severity = Severity.Error, Group = "Типы",
         Description = "В семействе не создано ни одного именованного типа", Order = 40)]
     public class NoTypesCheck : IBrasanixCheck
     {
@@ -30,7 +30,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
 
     /// <summary>Два и более типа с одинаковыми значениями параметров — лишние: в спецификации выбирают, а отличаются они только именем.</summary>
     [BrasanixCheck("fam.types.duplicate", "Одинаковые типы",
-        Scope = CheckScope.Family, Severity = Severity.Warning, Group = "Типы",
+        Scope = CheckScope.FamilyDocument, Severity = Severity.Warning, Group = "Типы",
         Description = "Два и более типа с одинаковыми значениями всех параметров", Order = 50)]
     public class DuplicateTypesCheck : IBrasanixCheck
     {

@@ -139,7 +139,7 @@ namespace Brasanix.Module.FamilyAudit.Checks {
     }
 
     [BrasanixCheck("fam.params.unused", "Неиспользуемые параметры",
-        Group = "Параметры", Scope = CheckScope.Family, Order = 60,
+        Group = "Параметры", Scope = CheckScope.FamilyDocument, Order = 60,
         Severity = Core.Severity.Info,
         Description = "Параметр, который не держат ни модель, ни формулы нужных, — кандидат на удаление",
         Fix = "fam.fix.remove-params")]

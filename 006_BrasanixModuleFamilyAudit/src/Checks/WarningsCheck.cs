@@ -12,7 +12,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
     /// Предупреждения из списка заглушённых в настройках не показываются.
     /// </summary>
     [BrasanixCheck("fam.warnings", "Предупреждения Revit",
-        Scope = CheckScope.ActiveDocument,
+        Scope = CheckScope.FamilyDocument,
         Severity = Severity.Warning,
         Group = "Предупреждения",
         Description = "Предупреждения, которые видны только при открытии семейства",
@@ -86,7 +86,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
             if (mode == WarningsAsError.FatalOnly)
             {
                 bool fatal = group.Any(w => w.GetSeverity() == FailureSeverity.DocumentCorruption);
-                return fatal ? Severity.Critical : Severity.Warning;
+                return fatal ? Severity.Error : Severity.Warning;
             }
             if (mode == WarningsAsError.Nothing)
             {
@@ -94,7 +94,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
             }
             bool error = group.Any(w => w.GetSeverity() == FailureSeverity.Error
                                      || w.GetSeverity() == FailureSeverity.DocumentCorruption);
-            return error ? Severity.Critical : Severity.Warning;
+            return error ? Severity.Error : Severity.Warning;
         }
     }
 }

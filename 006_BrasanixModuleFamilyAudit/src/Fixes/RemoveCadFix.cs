@@ -11,7 +11,7 @@ namespace Brasanix.Module.FamilyAudit.Fixes
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [BrasanixCommand(BrasanixPanel.Checks, "Импортированный CAD",
-        Scope = BrasanixScope.FamilyEditor,
+        Scope = BrasanixScope.Family,
         Group = "Удалить лишнее",
         Tooltip = "Удаляет из семейства импортированную и связанную CAD-геометрию вместе с её слоями.",
         LongDescription = "Самая частая причина раздутого веса. Сначала список того, что удалится. Отменяется через Ctrl+Z.",

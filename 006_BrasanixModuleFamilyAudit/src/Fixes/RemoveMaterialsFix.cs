@@ -14,7 +14,7 @@ namespace Brasanix.Module.FamilyAudit.Fixes
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [BrasanixCommand(BrasanixPanel.Checks, "Неиспользуемые материалы",
-        Scope = BrasanixScope.FamilyEditor,
+        Scope = BrasanixScope.Family,
         Group = "Удалить лишнее",
         Tooltip = "Удаляет материалы, не назначенные ни одной поверхности и ни одному параметру.",
         LongDescription = "Материалы, привязанные к параметру материала, остаются даже если сейчас не видны.",

@@ -5,6 +5,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Brasanix.Core;
+using Brasanix.Module.FamilyAudit.Audit;
 using Brasanix.Module.FamilyAudit.Checks;
 using Brasanix.Module.FamilyAudit.Ui;
 
@@ -17,7 +18,7 @@ namespace Brasanix.Module.FamilyAudit.Fixes
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [BrasanixCommand(BrasanixPanel.Checks, "Лишние параметры",
-        Scope = BrasanixScope.FamilyEditor,
+        Scope = BrasanixScope.Family,
         Group = "Удалить лишнее",
         Tooltip = "Находит параметры семейства, которые не держат ни модель, ни формулы, и показывает всю картину таблицей.",
         LongDescription = "Общие параметры проекта не трогает. Таблица со столбцом «чем держится» и подтверждением. Отменяется через Ctrl+Z.",

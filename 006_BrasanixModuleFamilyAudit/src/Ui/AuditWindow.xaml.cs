@@ -119,7 +119,7 @@ namespace Brasanix.Module.FamilyAudit.Ui
                 _stats.Nested > 0 ? "общих " + _stats.NestedShared : null));
             rows.Add(new StatRow("Материалов", N(_stats.Materials),
                 _stats.Materials > 0 ? "исп. " + _stats.MaterialsUsed : null,
-                _stats.Materials > _stats.MaterialsUsed ? Severity.Advisory : (Severity?)null));
+                _stats.Materials > _stats.MaterialsUsed ? Severity.Warning : (Severity?)null));
             rows.Add(new StatRow("Подкатегорий", N(_stats.Subcategories)));
             rows.Add(new StatRow("Опорных плоскостей", N(_stats.ReferencePlanes)));
             rows.Add(new StatRow("Элементов", N(_stats.Elements)));
@@ -128,12 +128,12 @@ namespace Brasanix.Module.FamilyAudit.Ui
             // replaced.
             rows.Add(new StatRow("Вес файла", _stats.FileSizeText,
                 _stats.FileBytes < 0 ? "не сохранено" : "порог " + maxMb.ToString("0.#", CultureInfo.CurrentCulture),
-                _stats.FileSizeMb > maxMb ? Severity.Advisory : (Severity?)null));
-            rows.Add(new StatRow("Предупреждений", N(_stats.Warnings), null, _stats.Warnings > 0 ? Severity.Advisory : (Severity?)null));
-            rows.Add(new StatRow("Импортов CAD", N(_stats.CadImports), null, _stats.CadImports > 0 ? Severity.Required : (Severity?)null));
+                _stats.FileSizeMb > maxMb ? Severity.Warning : (Severity?)null));
+            rows.Add(new StatRow("Предупреждений", N(_stats.Warnings), null, _stats.Warnings > 0 ? Severity.Warning : (Severity?)null));
+            rows.Add(new StatRow("Импортов CAD", N(_stats.CadImports), null, _stats.CadImports > 0 ? Severity.Error : (Severity?)null));
             rows.Add(new StatRow("Сохранено в", _stats.SavedInVersion ?? "—",
                 _stats.SavedInCurrentVersion ? null : "не текущая",
-                !_stats.SavedInCurrentVersion ? Severity.Advisory : (Severity?)null));
+                !_stats.SavedInCurrentVersion ? Severity.Warning : (Severity?)null));
 
             // Rows are listed by Rank, not in the order they are added above.
             StatsList.ItemsSource = rows.OrderBy(s => s.Rank).ToList();
@@ -151,8 +151,8 @@ namespace Brasanix.Module.FamilyAudit.Ui
             {
                 foreach (Finding finding in _report.Findings) { _all.Add(new FindingRow(finding)); }
             }
-            int errors = _all.Count(r => r.Finding.Severity == Severity.Required);
-            int notes = _all.Count(r => r.Finding.Severity == Severity.Advisory);
+            int errors = _all.Count(r => r.Finding.Severity == Severity.Error);
+            int notes = _all.Count(r => r.Finding.Severity == Severity.Warning);
             int tips = _all.Count(r => r.Finding.Severity == Severity.Info);
 
             ErrCount.Text = N(errors);
@@ -169,7 +169,7 @@ namespace Brasanix.Module.FamilyAudit.Ui
         {
             _groups.Clear();
             AuditSettings settings = AuditSettings.Current;
-            List<RegisteredCheck> all = BrasanixRegistry.Checks.Where(c => c.Meta.Scope == CheckScope.Family).ToList();
+            List<RegisteredCheck> all = BrasanixRegistry.Checks.Where(c => c.Meta.Scope == CheckScope.FamilyDocument).ToList();
 
             // The "all findings" row comes first and has no checks. Code that edits selection
             // skips it through IsAll.
@@ -211,10 +211,10 @@ namespace Brasanix.Module.FamilyAudit.Ui
         {
             List<FindingRow> list = rows.ToList();
             // An empty group returns null so its counter stays uncoloured. Otherwise the worst
-            // severity wins: Required, then Advisory, then Info.
+            // severity wins: Error, then Warning, then Info.
             if (list.Count == 0) { return null; }
-            if (list.Any(r => r.Finding.Severity == Severity.Required)) { return Severity.Required; }
-            if (list.Any(r => r.Finding.Severity == Severity.Advisory)) { return Severity.Advisory; }
+            if (list.Any(r => r.Finding.Severity == Severity.Error)) { return Severity.Error; }
+            if (list.Any(r => r.Finding.Severity == Severity.Warning)) { return Severity.Warning; }
             return Severity.Info;
         }
 
@@ -268,8 +268,8 @@ namespace Brasanix.Module.FamilyAudit.Ui
             string query = SearchBox.Text;
             bool onlyFix = FixableOnly.IsChecked == true;
             HashSet<Severity> allowed = new HashSet<Severity>();
-            if (ErrFilter.IsChecked == true) { allowed.Add(Severity.Required); }
-            if (WarnFilter.IsChecked == true) { allowed.Add(Severity.Advisory); }
+            if (ErrFilter.IsChecked == true) { allowed.Add(Severity.Error); }
+            if (WarnFilter.IsChecked == true) { allowed.Add(Severity.Warning); }
             if (InfoFilter.IsChecked == true) { allowed.Add(Severity.Info); }
 
             // Every filter is applied at once: severity toggles, the current section, fixable-only

@@ -70,7 +70,7 @@ namespace Brasanix.Module.FamilyAudit.Ui
             _rows.Clear();
             // Only checks scoped to the family editor are listed, in ascending Meta.Order. Each
             // row gets its catalog entry, which may be null, and the same shared draft.
-            foreach (var r in BrasanixRegistry.Checks.Where(c => c.Meta.Scope == CheckScope.FamilyEditor)
+            foreach (var r in BrasanixRegistry.Checks.Where(c => c.Meta.Scope == CheckScope.FamilyDocument)
                                                   .OrderBy(c => c.Meta.Order).ToList())
                 _rows.Add(new SettingsRow(r, SettingsCatalog.For(r.Meta.Id), _draft));
         }
