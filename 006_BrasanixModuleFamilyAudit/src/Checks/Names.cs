@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Brasanix.Core;
+using Brasanix.Module.FamilyAudit.Audit;
 
 namespace Brasanix.Module.FamilyAudit.Checks;
 
@@ -57,6 +60,90 @@ public static class Names
         if (rules.Contains(Trim))
         {
             result = result.Trim();
+        }
+        return result;
+    }
+
+    /// <summary>Имя проверяемого семейства: из контекста, иначе заголовок документа, без «.rfa».</summary>
+    internal static string FamilyNameOf(CheckContext ctx)
+    {
+        string name = ctx.FamilyName ?? RevitHelpers.SafeTitle(ctx.Document);
+        return name != null && name.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase)
+            ? name.Substring(0, name.Length - 4)
+            : name;
+    }
+
+    /// <summary>Данные находки по типу — то, что читают RenameTypesFix и строка находки.</summary>
+    internal static IDictionary<string, string> TypeData(string type, string rule, string clean)
+        => new Dictionary<string, string> { [TypeKey] = type, [RuleKey] = rule, [CleanKey] = clean };
+
+    /// <summary>
+    /// Нарушения общих правил имени: длина, запрещённые символы (null — не сверять), пробелы по
+    /// краям и сдвоенные. У пробелов есть правило починки, у длины и символов — нет: как
+    /// сократить имя и чем заменить символ, решает автор.
+    /// </summary>
+    internal static List<(string Message, string Details, string Rule)> Problems(string name, int maxLength,
+        string forbidden, AuditSettings s)
+    {
+        var result = new List<(string, string, string)>();
+        if (name.Length > maxLength)
+        {
+            result.Add(($"Имя длиннее {maxLength} знаков: {name.Length}",
+                "Длинное имя обрезается в списках и спецификациях. Порог — в настройках.", null));
+        }
+        string bad = new string((forbidden ?? string.Empty).Where(c => name.IndexOf(c) >= 0).Distinct().ToArray());
+        if (bad.Length > 0)
+        {
+            result.Add(($"Запрещённые символы в имени: {string.Join(" ", bad.ToCharArray())}",
+                "С такими символами имя не годится для файла и ломает поиск. Набор — в настройках.", null));
+        }
+        if (s.NameEdgeSpaces && name != name.Trim())
+        {
+            result.Add(("Пробелы в начале или в конце имени",
+                "Снаружи их не видно, а поиск и сортировка спотыкаются.", Trim));
+        }
+        if (s.NameDoubleSpaces && name.Contains("  "))
+        {
+            result.Add(("Сдвоенные пробелы в имени",
+                "Два пробела подряд на глаз не отличить от одного, а для поиска это разные имена.", SingleSpaces));
+        }
+        return result;
+    }
+
+    // Буквы-двойники: кириллица ↔ латиница. В кириллицу — только те, у которых есть русская пара;
+    // украинские и сербские І Ј Ѕ идут только в латиницу.
+    private const string RussianTwins = "АВЕКМНОРСТХаеорсух";
+    private const string LatinOfRussian = "ABEKMHOPCTXaeopcyx";
+    private const string OtherTwins = "ІЈЅіјѕ";
+    private const string LatinOfOther = "IJSijs";
+
+    internal static bool IsCyrillic(char c) => c >= '\u0400' && c <= '\u04FF';
+    internal static bool IsLatin(char c) => (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z');
+
+    internal static string ToLatin(string word) => Swap(word, RussianTwins + OtherTwins, LatinOfRussian + LatinOfOther);
+    internal static string ToCyrillic(string word) => Swap(word, LatinOfRussian, RussianTwins);
+
+    private static string Swap(string word, string from, string to)
+        => new string(word.Select(c => from.IndexOf(c) is int i && i >= 0 ? to[i] : c).ToArray());
+
+    /// <summary>
+    /// Слова (буквы и цифры подряд), где есть и латиница, и кириллица. Исправление — в алфавит
+    /// большинства букв слова (поровну — в латиницу); если у буквы нет двойника, исправления нет (null).
+    /// Слово из исключений пропускается — и как написано, и в латинском виде: «ЕI30» подходит под «EI».
+    /// </summary>
+    internal static List<(string Word, string Fixed)> MixedWords(string name, AuditSettings s)
+    {
+        var result = new List<(string, string)>();
+        foreach (Match m in Regex.Matches(name, @"[\p{L}\p{Nd}]+"))
+        {
+            string word = m.Value;
+            int cyrillic = word.Count(IsCyrillic);
+            int latin = word.Count(IsLatin);
+            if (cyrillic == 0 || latin == 0) continue;
+            if (s.IsAlphabetException(word) || s.IsAlphabetException(ToLatin(word))) continue;
+            string fixedWord = latin >= cyrillic ? ToLatin(word) : ToCyrillic(word);
+            bool still = fixedWord.Any(IsCyrillic) && fixedWord.Any(IsLatin);
+            result.Add((word, still ? null : fixedWord));
         }
         return result;
     }

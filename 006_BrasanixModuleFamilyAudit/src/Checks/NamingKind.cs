@@ -1,6 +1,6 @@
 namespace Brasanix.Module.FamilyAudit.Checks;
 
 /// <summary>
-/// These values are not used anywhere in the code shown.
+/// Какой шаблон имени узнала проверка fam.name.template: КР, АР/АИ или никакой.
 /// </summary>
 internal enum NamingKind { Unknown, Structural, Architectural }

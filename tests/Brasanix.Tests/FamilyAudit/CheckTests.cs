@@ -19,7 +19,7 @@ public class CheckTests
 
         var options = FamilyAuditRun.Options();
         var mine = BrasanixRegistry.Checks.Where(c => c.ModuleName == "Brasanix.Module.FamilyAudit.dll").ToList();
-        Assert.True(mine.Count >= 13);
+        Assert.Equal(17, mine.Count); // столько обещает подсказка команды
         Assert.Equal(mine.OrderBy(c => c.Meta.Order).Select(c => c.Meta.Id), options.CheckIds);
 
         var report = new CheckRunner(f.App).Run(options);
