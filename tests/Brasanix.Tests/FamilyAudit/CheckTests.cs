@@ -290,4 +290,32 @@ public class CheckTests
         Assert.Equal("CAD внутри вложенного: импортов 1", found.Single(x => x.Target.Name == "Окно → Рама").Message);
         Assert.Equal("Вложенное загружено, но ни разу не размещено", found.Single(x => x.Target.Name == "Окно → Заготовка").Message);
     }
+
+    [Fact]
+    public void Passport_counts_what_the_family_holds()
+    {
+        var f = new Fam();
+        var w = f.Length("Ширина");
+        f.Length("Высота").IsShared = true;
+        f.Fm.SetFormula(w, "Высота * 2");
+        f.Type("А");
+        f.Type("Б");
+        var steel = f.Doc.Add(new Material { Name = "Сталь" });
+        f.Doc.Add(new Material { Name = "Лишний" });
+        f.Doc.Add(new GenericForm()).get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM).Set(steel.Id);
+        f.Doc.Add(new ImportInstance());
+        f.Doc.Add(new ReferencePlane());
+        f.Doc.AddWarning(new FailureMessage(FailureSeverity.Warning, "Линии слегка не параллельны"));
+        string file = Path.Combine(Path.GetTempPath(), "окно-" + Guid.NewGuid() + ".rfa");
+        File.WriteAllBytes(file, new byte[3000]);
+        f.Doc.PathName = file;
+        try
+        {
+            var s = FamilyStats.Collect(f.Doc);
+            Assert.Equal(("Окно", 2, 2, 1, 1), (s.FamilyName, s.Types, s.Parameters, s.SharedParameters, s.Formulas));
+            Assert.Equal((2, 1, 1, 1, 1), (s.Materials, s.MaterialsUsed, s.CadImports, s.ReferencePlanes, s.Warnings));
+            Assert.Equal(("2 КБ", "2025", true), (s.FileSizeText, s.SavedInVersion, s.SavedInCurrentVersion));
+        }
+        finally { File.Delete(file); }
+    }
 }
