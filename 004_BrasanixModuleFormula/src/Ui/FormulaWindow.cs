@@ -598,7 +598,7 @@ public partial class FormulaWindow : Window
     private static readonly BrasanixParamKind[] NewKinds = new[]
     {
         BrasanixParamKind.Length, BrasanixParamKind.Number, BrasanixParamKind.Area,
-        BrasanixParamKind.Text, BrasanixParamKind.Yes_no,
+        BrasanixParamKind.Text, BrasanixParamKind.YesNo,
     };
 
     private void NewParam_Click(object sender, RoutedEventArgs e) => OpenNewParam();
@@ -1378,6 +1378,8 @@ public partial class FormulaWindow : Window
 
         BrasanixTheme.Changed += Theme_Changed;
         Closed += (s, e) => BrasanixTheme.Changed -= Theme_Changed;
+        // Тему регистрирует открывший окно уже после конструктора — цвета из кода перекрашиваются при показе.
+        Loaded += Theme_Changed;
     }
 
     private void Theme_Changed(object sender, EventArgs e)
@@ -2329,7 +2331,7 @@ public partial class FormulaWindow : Window
 
         var items = matches.Select(p => new AcItem
         {
-            Kind = p.Kind == BrasanixParamKind.Text ? "T" : p.Kind == BrasanixParamKind.Yes_no ? "?" : "#",
+            Kind = p.Kind == BrasanixParamKind.Text ? "T" : p.Kind == BrasanixParamKind.YesNo ? "?" : "#",
             Name = p.Name,
             Meta = Meta(p),
             Insert = "[" + p.Name + "]",
