@@ -75,6 +75,7 @@ public class CheckTests
         f.Length("Лишний");
         var filled = f.Length("Заполненный");
         f.Doc.Add(new Dimension { FamilyLabel = w });
+        f.Doc.Add(new BaseArray { Label = f.Fm.AddParameter("Количество", GroupTypeId.Geometry, SpecTypeId.Int.Integer, false) });
         f.Type("А", (filled, 1));
         f.Fm.SetFormula(w, "Высота * 2");
 
