@@ -48,7 +48,10 @@ public class TypeValuesEngineTests
     [Fact]
     public void Read_GivesTypesParamsKindsLocksAndValues()
     {
-        var snap = TypeValuesRead.Read(Family());
+        var doc = Family();
+        doc.FamilyManager.AddParameter("Объём", GroupTypeId.Data, SpecTypeId.Volume, false).IsReporting = true;
+        doc.FamilyManager.AddParameter("Код", GroupTypeId.Data, SpecTypeId.String.Text, false).IsReadOnly = true;
+        var snap = TypeValuesRead.Read(doc);
 
         Assert.Equal(("Кронштейн", "Обобщённые модели", "B"), (snap.FamilyName, snap.Category, snap.CurrentType));
         Assert.Equal(new[] { "A", "B" }, snap.Types.Select(t => t.Name));
@@ -59,8 +62,9 @@ public class TypeValuesEngineTests
         Assert.Equal(ValueChip.YesNo, p["Видимость"].Chip);
         Assert.Equal(ValueChip.Text, p["Марка"].Chip);
         Assert.Equal(new[] { "(нет)", "Бетон", "Сталь" }, p["Материал"].Options);
-        Assert.Equal("Значение ведёт формула", p["Высота"].Locked);
-        Assert.True(p.Values.Where(x => x.Name != "Высота").All(x => x.Editable));
+        Assert.Equal(("Значение ведёт формула", "Только для чтения"), (p["Высота"].Locked, p["Код"].Locked));
+        Assert.StartsWith("Отчётный параметр", p["Объём"].Locked);
+        Assert.Equal(6, p.Values.Count(x => x.Editable));
         var a = snap.Types[0];
         Assert.Equal(new[] { "500", "2", "3", "Да", "К-1", "Сталь" },
             new[] { "Ширина", "Коэффициент", "Количество", "Видимость", "Марка", "Материал" }.Select(a.Value));
