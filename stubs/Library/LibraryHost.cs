@@ -51,8 +51,6 @@ namespace Autodesk.Revit.DB
             doc.PathName = filename;
             return doc;
         }
-
-        public void Regenerate() { }
     }
 
     /// <summary>Экземпляры одного типоразмера семейства.</summary>
