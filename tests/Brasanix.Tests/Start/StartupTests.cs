@@ -22,8 +22,7 @@ public class StartupTests
 
         // Панели в порядке BrasanixPanel, кнопки по Order, одна Group — один список.
         var panels = host.GetRibbonPanels(BrasanixApplication.TabName);
-        Assert.Equal(new[] { "Семейство", "Аудит", "Проверки", "Дополнительно" },
-                     panels.Select(p => p.Name).Where(n => n != "Библиотека"));
+        Assert.Equal(new[] { "Библиотека", "Семейство", "Аудит", "Проверки", "Дополнительно" }, panels.Select(p => p.Name));
         var checks = panels.Single(p => p.Name == "Проверки").GetItems();
         Assert.Equal("Brasanix.Core.Ui.AutotestCommand", ((PushButton)checks[0]).ClassName);
         var pulldown = Assert.IsType<PulldownButton>(checks[1]);
