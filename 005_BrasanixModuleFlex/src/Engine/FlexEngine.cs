@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Brasanix.Core;
 
@@ -164,5 +167,241 @@ namespace Brasanix.Module.Flex.Engine
         public long Milliseconds;
         public bool Canceled;
         public System.Collections.Generic.List<TypeFault> Broken = new System.Collections.Generic.List<TypeFault>();
+    }
+
+    /// <summary>Итог одной записи: сломалась ли геометрия, почему, за сколько и что стало с формами.</summary>
+    public sealed class FlexOutcome
+    {
+        public bool Broken;
+        public string Reason = string.Empty;
+        public long Milliseconds;
+        public int VisibilityChanges;
+    }
+
+    /// <summary>
+    /// Одна запись панели в документ: своя транзакция, замер перестроения и счёт форм, сменивших видимость.
+    /// </summary>
+    public static class FlexEngine
+    {
+        /// <summary>
+        /// Runs the change in its own transaction. With honor set the write is held to the probe's
+        /// own check: warnings are swallowed, the family is rebuilt before the commit, and any error
+        /// rolls the write back and comes out as Broken with its reason. Without it the host's own
+        /// failure handling decides.
+        /// </summary>
+        public static FlexOutcome Commit(Document doc, string title, Action change, bool honor)
+        {
+            FlexOutcome outcome = new FlexOutcome();
+            Dictionary<ElementId, bool> before = Forms(doc);
+            SwallowFailures swallow = new SwallowFailures();
+            Stopwatch watch = Stopwatch.StartNew();
+            using (Transaction tx = new Transaction(doc, title))
+            {
+                try
+                {
+                    if (tx.Start() != TransactionStatus.Started)
+                    {
+                        outcome.Broken = true;
+                        outcome.Reason = "Revit не дал начать запись";
+                        return outcome;
+                    }
+
+                    if (honor)
+                    {
+                        FailureHandlingOptions options = tx.GetFailureHandlingOptions();
+                        options.SetFailuresPreprocessor(swallow);
+                        // A refused write leaves nothing pending for the next one.
+                        options.SetClearAfterRollback(true);
+                        tx.SetFailureHandlingOptions(options);
+                    }
+
+                    change();
+                    if (honor)
+                    {
+                        // The rebuild is what the probe judges: it fails here rather than somewhere
+                        // after the commit.
+                        doc.Regenerate();
+                    }
+
+                    // The commit may report Committed while the preprocessor has recorded an error,
+                    // so both are checked.
+                    if (tx.Commit() != TransactionStatus.Committed || swallow.Failed)
+                    {
+                        outcome.Broken = true;
+                        outcome.Reason = swallow.Reason.Length > 0 ? swallow.Reason : "Revit откатил запись";
+                    }
+                }
+                catch (Exception error)
+                {
+                    try
+                    {
+                        if (tx.HasStarted())
+                        {
+                            tx.RollBack();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+
+                    outcome.Broken = true;
+                    outcome.Reason = Brief(error.Message);
+                }
+            }
+
+            watch.Stop();
+            outcome.Milliseconds = watch.ElapsedMilliseconds;
+            if (!outcome.Broken)
+            {
+                outcome.VisibilityChanges = Changed(before, Forms(doc));
+            }
+
+            return outcome;
+        }
+
+        /// <summary>Первая строка сообщения, не длиннее строки статуса.</summary>
+        public static string Brief(string message)
+        {
+            if (string.IsNullOrWhiteSpace(message))
+            {
+                return "причина не названа";
+            }
+
+            string line = message.Trim();
+            int cut = line.IndexOfAny(new[] { '\r', '\n' });
+            if (cut > 0)
+            {
+                line = line.Substring(0, cut).TrimEnd();
+            }
+
+            return line.Length <= 160 ? line : line.Substring(0, 159).TrimEnd() + "…";
+        }
+
+        /// <summary>Видимость каждой формы семейства; форма, что не читается, не учитывается.</summary>
+        private static Dictionary<ElementId, bool> Forms(Document doc)
+        {
+            Dictionary<ElementId, bool> visible = new Dictionary<ElementId, bool>();
+            try
+            {
+                foreach (GenericForm form in new FilteredElementCollector(doc).OfClass(typeof(GenericForm)).Cast<GenericForm>())
+                {
+                    try
+                    {
+                        visible[form.Id] = form.Visible;
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return visible;
+        }
+
+        /// <summary>Only forms present before and after count; new or deleted ones do not.</summary>
+        private static int Changed(Dictionary<ElementId, bool> before, Dictionary<ElementId, bool> after)
+        {
+            int n = 0;
+            foreach (KeyValuePair<ElementId, bool> pair in after)
+            {
+                bool was;
+                if (before.TryGetValue(pair.Key, out was) && was != pair.Value)
+                {
+                    n++;
+                }
+            }
+
+            return n;
+        }
+    }
+
+    /// <summary>
+    /// Every type switched to in turn, each switch judged like a probe. The whole run lives in one
+    /// group that is always rolled back, so the document and its current type stay as they were.
+    /// </summary>
+    public static class TypeRun
+    {
+        public static TypeRunResult Run(Document doc, Action<string, int, int> step, Func<bool> canceled)
+        {
+            TypeRunResult result = new TypeRunResult();
+            FamilyManager fm = doc != null && doc.IsFamilyDocument ? doc.FamilyManager : null;
+            if (fm == null)
+            {
+                return result;
+            }
+
+            // Nameless types are left out, as in the browser, and the order is the browser's.
+            List<FamilyType> types = fm.Types.Cast<FamilyType>()
+                .Where(t => !string.IsNullOrEmpty(t.Name))
+                .OrderBy(t => t.Name, TypeOrder.Instance)
+                .ToList();
+            result.Total = types.Count;
+            if (types.Count == 0)
+            {
+                return result;
+            }
+
+            Stopwatch watch = Stopwatch.StartNew();
+            using (TransactionGroup group = new TransactionGroup(doc, "Флекс: прогон типоразмеров"))
+            {
+                if (group.Start() != TransactionStatus.Started)
+                {
+                    return result;
+                }
+
+                try
+                {
+                    for (int i = 0; i < types.Count; i++)
+                    {
+                        if (canceled != null && canceled())
+                        {
+                            result.Canceled = true;
+                            break;
+                        }
+
+                        FamilyType type = types[i];
+                        step?.Invoke(type.Name, i, types.Count);
+                        FlexOutcome outcome = FlexEngine.Commit(doc, "Флекс: типоразмер " + type.Name, () => fm.CurrentType = type, honor: true);
+                        if (outcome.Broken)
+                        {
+                            result.Broken.Add(new TypeFault { Type = type.Name, Reason = outcome.Reason });
+                        }
+                    }
+                }
+                finally
+                {
+                    try
+                    {
+                        // The rollback also brings back the type that was current before the run.
+                        group.RollBack();
+                    }
+                    catch (Exception error)
+                    {
+                        BrasanixLog.Write("flex: откат прогона типоразмеров не удался — " + error.Message);
+                    }
+                }
+            }
+
+            watch.Stop();
+            result.Milliseconds = watch.ElapsedMilliseconds;
+            return result;
+        }
+
+        public static string Report(TypeRunResult run)
+        {
+            if (run == null || run.Total == 0)
+            {
+                return "Типоразмеров в семействе нет.";
+            }
+
+            string tail = run.Broken.Count == 0
+                ? "Все " + run.Total + " перестраиваются — за " + run.Milliseconds + " мс."
+                : "Не перестраиваются: " + string.Join("; ", run.Broken.Select(b => b.Reason.Length > 0 ? b.Type + " — " + b.Reason : b.Type))
+                  + ". Сломанные отмечены в списке типоразмеров.";
+            return run.Canceled ? tail + " Прогон прерван." : tail;
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace Brasanix.Module.Flex.Engine
         public bool IsShared;
         public bool ByFormula;
         public bool IsReporting;
-        public BrasanixParamKind Kind = BrasanixParamKind.None;
+        public BrasanixParamKind Kind = BrasanixParamKind.Other;
         public string Unit = string.Empty;
         public string Formula = string.Empty;
         public bool Editable;
@@ -273,7 +273,7 @@ namespace Brasanix.Module.Flex.Engine
             {
                 info.Locked = "Только для чтения";
             }
-            else if (info.Kind == BrasanixParamKind.None)
+            else if (info.Kind == BrasanixParamKind.Other)
             {
                 info.Locked = "Тип значения панель не правит";
             }

@@ -654,12 +654,12 @@ namespace Brasanix.Module.Flex.Ui
             {
                 case BrasanixParamKind.Length:
                 case BrasanixParamKind.Area:
-                case BrasanixParamKind.Volume:
+                case BrasanixParamKind.Number:
                 case BrasanixParamKind.Angle:
                     return new DimRow(p);
                 case BrasanixParamKind.Integer:
                     return new IntRow(p);
-                case BrasanixParamKind.Bool:
+                case BrasanixParamKind.YesNo:
                     return new BoolRow(p);
                 case BrasanixParamKind.Choice:
                     return new ChoiceRow(p);
@@ -965,7 +965,7 @@ namespace Brasanix.Module.Flex.Ui
             switch (_kinds)
             {
                 case FlexKinds.Dim: return p.Dimensional;
-                case FlexKinds.Bool: return p.Kind == BrasanixParamKind.Bool;
+                case FlexKinds.Bool: return p.Kind == BrasanixParamKind.YesNo;
                 default: return true;
             }
         }
