@@ -184,10 +184,10 @@ namespace Brasanix.Module.Flex.Engine
     public static class FlexEngine
     {
         /// <summary>
-        /// Runs the change in its own transaction. With honor set the write is held to the probe's
-        /// own check: warnings are swallowed, the family is rebuilt before the commit, and any error
-        /// rolls the write back and comes out as Broken with its reason. Without it the host's own
-        /// failure handling decides.
+        /// Runs the change in its own transaction; the commit rebuilds the family. With honor set the
+        /// write is held to the probe's own check: warnings are swallowed and any error rolls the
+        /// write back and comes out as Broken with its reason. Without it the host's own failure
+        /// handling decides.
         /// </summary>
         public static FlexOutcome Commit(Document doc, string title, Action change, bool honor)
         {
@@ -216,13 +216,6 @@ namespace Brasanix.Module.Flex.Engine
                     }
 
                     change();
-                    if (honor)
-                    {
-                        // The rebuild is what the probe judges: it fails here rather than somewhere
-                        // after the commit.
-                        doc.Regenerate();
-                    }
-
                     // The commit may report Committed while the preprocessor has recorded an error,
                     // so both are checked.
                     if (tx.Commit() != TransactionStatus.Committed || swallow.Failed)
