@@ -95,7 +95,7 @@ namespace Brasanix.Core
             catch (Exception ex)
             {
                 var reason = (ex as TargetInvocationException)?.InnerException ?? ex;
-                StartFailures.Add(type.Assembly.GetName().Name + " — " + reason.GetType().Name + ": " + reason.Message);
+                StartFailures.Add(type.Assembly.GetName().Name + " — " + reason.GetType().Name + ": " + reason.Message.Trim());
                 BrasanixLog.Write("start: модуль " + type.FullName + " не запустился", reason);
             }
         }
