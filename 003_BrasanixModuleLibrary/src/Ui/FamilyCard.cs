@@ -237,6 +237,7 @@ public sealed class PathRow : Row
     public PathRow(Engine.LibrarySource source) => Source = source;
     public Engine.LibrarySource Source { get; }
     public string Path => Source.Path;
+    public string Name => Source.Name;
     bool _on = true;
     public bool On { get => _on; set { _on = value; Changed(nameof(On)); } }
     string _state = string.Empty;
