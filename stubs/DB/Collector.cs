@@ -27,9 +27,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
 
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
-        public IList<Element> ToElements() => _items.ToList();
         public int GetElementCount() => _items.Count();
-        public Element FirstElement() => _items.FirstOrDefault();
 
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -32,8 +32,6 @@ namespace Autodesk.Revit.DB
         }
 
         public bool HasStarted() => Status == TransactionStatus.Started;
-        public bool HasEnded() => Status == TransactionStatus.Committed || Status == TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => Status;
 
         protected void RequireStarted()
         {
@@ -146,6 +144,5 @@ namespace Autodesk.Revit.DB
             _messages.Remove(message);
         }
 
-        public void DeleteAllWarnings() => _messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
     }
 }

@@ -76,7 +76,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public int NumberOfSizeTables => _tables.Count;
         public IList<string> GetAllSizeTableNames() => _tables.Keys.OrderBy(n => n, StringComparer.Ordinal).ToList();
         public bool HasSizeTable(string name) => name != null && _tables.ContainsKey(name);
         public FamilySizeTable GetSizeTable(string name) => name != null && _tables.TryGetValue(name, out var t) ? t : null;

@@ -93,7 +93,6 @@ namespace Autodesk.Revit.UI.Selection
     public partial class Selection
     {
         private ICollection<ElementId> _ids = new List<ElementId>();
-        public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
         public void SetElementIds(ICollection<ElementId> elementIds) => _ids = new List<ElementId>(elementIds);
     }
 }

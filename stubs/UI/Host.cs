@@ -146,7 +146,6 @@ namespace Autodesk.Revit.UI
             return item;
         }
 
-        public void AddSeparator() { }
         public IList<RibbonItem> GetItems() => _items.ToList();
     }
 
@@ -197,7 +196,6 @@ namespace Autodesk.Revit.UI
 
         public static bool PaneExists(DockablePaneId id) { lock (Registry) return Registry.ContainsKey(id); }
 
-        public string GetTitle() { lock (Registry) return Registry[_id].Title; }
         public bool IsShown() { lock (Registry) return Registry[_id].Shown; }
         public void Show() { lock (Registry) Registry[_id] = (Registry[_id].Title, true); }
         public void Hide() { lock (Registry) Registry[_id] = (Registry[_id].Title, false); }
@@ -231,7 +229,6 @@ namespace Autodesk.Revit.UI
         public static ExternalEvent Create(IExternalEventHandler handler) =>
             new ExternalEvent(handler ?? throw new ArgumentNullException(nameof(handler)));
 
-        public bool IsPending { get { lock (Queue) return Queue.Contains(this); } }
 
         public ExternalEventRequest Raise()
         {
@@ -289,17 +286,13 @@ namespace Autodesk.Revit.ApplicationServices
         public Application Application { get; } = new Application();
         public string VersionNumber => Application.VersionNumber;
 
-        public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
-        public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
 
         // Стенд-ин: хост поднимает события.
-        public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(Application, new ApplicationInitializedEventArgs());
         public void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(Application, new DocumentOpenedEventArgs(doc));
-        public void RaiseDocumentCreated(Document doc) => DocumentCreated?.Invoke(Application, new DocumentCreatedEventArgs(doc));
         public void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(Application, new DocumentClosingEventArgs(doc));
         public void RaiseDocumentClosed() => DocumentClosed?.Invoke(Application, new DocumentClosedEventArgs());
         public void RaiseDocumentChanged(Document doc) => DocumentChanged?.Invoke(Application, new DocumentChangedEventArgs(doc));
@@ -308,7 +301,6 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.DB.Events
 {
-    public partial class ApplicationInitializedEventArgs : EventArgs { }
 
     public abstract partial class DocumentEventArgs : EventArgs
     {
@@ -317,7 +309,6 @@ namespace Autodesk.Revit.DB.Events
     }
 
     public partial class DocumentOpenedEventArgs : DocumentEventArgs { public DocumentOpenedEventArgs(Document d) : base(d) { } }
-    public partial class DocumentCreatedEventArgs : DocumentEventArgs { public DocumentCreatedEventArgs(Document d) : base(d) { } }
     public partial class DocumentClosingEventArgs : DocumentEventArgs { public DocumentClosingEventArgs(Document d) : base(d) { } }
     public partial class DocumentClosedEventArgs : EventArgs { }
 
@@ -325,6 +316,5 @@ namespace Autodesk.Revit.DB.Events
     {
         private readonly Document _doc;
         public DocumentChangedEventArgs(Document document) { _doc = document; }
-        public Document GetDocument() => _doc;
     }
 }
