@@ -62,7 +62,7 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
 
-    /// <summary>Стенд-ин: диалог не показывается — он записывается в Shown; ответ даёт Answer или кнопка по умолчанию.</summary>
+    /// <summary>Стенд-ин: диалог не показывается — он записывается в Shown; ответ — кнопка по умолчанию.</summary>
     public partial class TaskDialog
     {
         public TaskDialog(string title) { Title = title; }
@@ -74,12 +74,10 @@ namespace Autodesk.Revit.UI
         public TaskDialogResult DefaultButton { get; set; }
 
         public static List<TaskDialog> Shown { get; } = new List<TaskDialog>();
-        public static Func<TaskDialog, TaskDialogResult> Answer { get; set; }
 
         public TaskDialogResult Show()
         {
             lock (Shown) Shown.Add(this);
-            if (Answer != null) return Answer(this);
             return DefaultButton != TaskDialogResult.None ? DefaultButton : TaskDialogResult.Close;
         }
 
