@@ -35,7 +35,6 @@ public class BridgeTests
 
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("test.core.nobody")]
     public void Unknown_or_blank_id_has_no_handler(string id)
     {

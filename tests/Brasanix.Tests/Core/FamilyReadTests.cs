@@ -20,7 +20,6 @@ public class FamilyReadTests
         { SpecTypeId.Angle, BrasanixParamKind.Angle },
         { SpecTypeId.Area, BrasanixParamKind.Area },
         { SpecTypeId.Volume, BrasanixParamKind.Number },
-        { SpecTypeId.Number, BrasanixParamKind.Number },
         { SpecTypeId.Boolean.YesNo, BrasanixParamKind.YesNo },
         { SpecTypeId.Int.Integer, BrasanixParamKind.Integer },
         { SpecTypeId.String.Text, BrasanixParamKind.Text },

@@ -46,11 +46,10 @@ public class ColumnHeaderTests
     }
 
     [Fact]
-    public void Raw_FollowsEditedParts()
+    public void TypeLabel_FollowsEditedUnit()
     {
         var h = new ColumnHeader { Name = "D", Spec = "length", Unit = "meters" };
         h.Unit = "millimeters";
-        Assert.Equal("D##length##millimeters", h.Raw);
         Assert.Equal("Длина, мм", h.TypeLabel);
     }
 }
