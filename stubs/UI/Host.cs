@@ -68,7 +68,6 @@ namespace Autodesk.Revit.UI
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 
     public partial class PushButton : RibbonItem
