@@ -540,13 +540,13 @@ namespace Brasanix.Module.Formula.Engine
                     x /= _snap.AreaToInternal;
                     suffix = " " + _snap.AreaLabel;
                     break;
-                case BrasanixParamKind.Number:
-                    // Number targets are rounded to whole numbers for display.
+                case BrasanixParamKind.Integer:
+                    // Integer targets are rounded to whole numbers for display.
                     x = Math.Round(x); break;
             }
             if (double.IsNaN(x) || double.IsInfinity(x)) return "—";
             // Decimal places depend on size: 1 for 100 and above, 2 for 1 and above, otherwise 4.
-            int decimals = kind == BrasanixParamKind.Number ? 0 : (Math.Abs(x) >= 100 ? 1 : Math.Abs(x) >= 1 ? 2 : 4);
+            int decimals = kind == BrasanixParamKind.Integer ? 0 : (Math.Abs(x) >= 100 ? 1 : Math.Abs(x) >= 1 ? 2 : 4);
             double rounded = Math.Round(x, decimals);
             // A value that is whole after rounding is shown without a decimal part. Otherwise
             // trailing zeros are dropped by the "#" pattern.
