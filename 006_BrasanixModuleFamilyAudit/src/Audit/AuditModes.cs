@@ -1,7 +1,7 @@
 namespace Brasanix.Module.FamilyAudit.Audit;
 
 /// <summary>
-/// These are only declared here; the values are not used in the files shown.
+/// Режимы настроек аудита: что считать одинаковыми типами и какие предупреждения Revit поднимать до ошибки.
 /// </summary>
 public enum DuplicateTypesMode { All, SizeOnly, ExceptText }
 
