@@ -1,6 +1,6 @@
 namespace Brasanix.Module.FamilyAudit.Ui;
 
 /// <summary>
-/// These values are not read by any of the code shown.
+/// Вид поля настройки проверки: окно настроек строит по нему свой редактор.
 /// </summary>
 public enum FieldKind { Number, Text, Check, Select, Chips }
