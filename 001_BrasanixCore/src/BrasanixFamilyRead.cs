@@ -37,6 +37,7 @@ namespace Brasanix.Core
             if (type.IndexOf(":length-", StringComparison.OrdinalIgnoreCase) >= 0) return BrasanixParamKind.Length;
             if (type.IndexOf(":angle-", StringComparison.OrdinalIgnoreCase) >= 0) return BrasanixParamKind.Angle;
             if (type.IndexOf(":area-", StringComparison.OrdinalIgnoreCase) >= 0) return BrasanixParamKind.Area;
+            if (type.IndexOf(":volume-", StringComparison.OrdinalIgnoreCase) >= 0) return BrasanixParamKind.Volume;
             // Must come before the Integer check, otherwise Yes/No would be read as an integer.
             if (type.IndexOf("spec.bool-", StringComparison.OrdinalIgnoreCase) >= 0) return BrasanixParamKind.YesNo;
 

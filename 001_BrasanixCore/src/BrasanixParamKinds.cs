@@ -10,11 +10,12 @@ namespace Brasanix.Core
     public enum BrasanixParamKind
     {
         /// <summary>
-        /// Length, Angle and Area carry units and are scaled by BrasanixUnits.
+        /// Length, Angle, Area and Volume carry units and are scaled by BrasanixUnits.
         /// </summary>
         Length,
         Angle,
         Area,
+        Volume,
         /// <summary>
         /// A double with no unit spec; factor 1.
         /// </summary>
@@ -42,12 +43,13 @@ namespace Brasanix.Core
         /// <summary>Числовая ли величина.</summary>
         public static bool IsNumeric(this BrasanixParamKind kind)
             => kind == BrasanixParamKind.Length || kind == BrasanixParamKind.Angle
-               || kind == BrasanixParamKind.Area || kind == BrasanixParamKind.Number
+               || kind == BrasanixParamKind.Area || kind == BrasanixParamKind.Volume || kind == BrasanixParamKind.Number
                || kind == BrasanixParamKind.Integer;
 
         /// <summary>Есть ли у величины единицы измерения.</summary>
         public static bool IsDimensional(this BrasanixParamKind kind)
-            => kind == BrasanixParamKind.Length || kind == BrasanixParamKind.Angle || kind == BrasanixParamKind.Area;
+            => kind == BrasanixParamKind.Length || kind == BrasanixParamKind.Angle || kind == BrasanixParamKind.Area
+               || kind == BrasanixParamKind.Volume;
 
         /// <summary>
         /// Opaque values have no readable size; they can only be compared as equal or not.
@@ -80,7 +82,7 @@ namespace Brasanix.Core
     /// </summary>
     public sealed class BrasanixUnits
     {
-        /// <summary>Из единицы проекта во внутреннюю. По умолчанию — мм, градусы, м².</summary>
+        /// <summary>Из единицы проекта во внутреннюю. По умолчанию — мм, градусы, м², м³.</summary>
         public double LengthToInternal = 1.0 / 304.8;
         /// <summary>
         /// Defaults for a null document or a failed read: mm for length.
@@ -98,6 +100,12 @@ namespace Brasanix.Core
         /// </summary>
         public double AreaToInternal = 1.0 / 0.09290304;
         public string AreaLabel = "м²";
+
+        /// <summary>
+        /// Cubic metres to cubic feet: 1 m³ ≈ 35.3147 ft³.
+        /// </summary>
+        public double VolumeToInternal = 1.0 / 0.028316846592;
+        public string VolumeLabel = "м³";
 
         public static BrasanixUnits Read(Document doc)
         {
@@ -131,6 +139,14 @@ namespace Brasanix.Core
             }
             catch (Exception) { }
 
+            try
+            {
+                ForgeTypeId unit = doc.GetUnits().GetFormatOptions(SpecTypeId.Volume).GetUnitTypeId();
+                u.VolumeToInternal = UnitUtils.ConvertToInternalUnits(1.0, unit);
+                u.VolumeLabel = SymbolFor(unit) ?? u.VolumeLabel;
+            }
+            catch (Exception) { }
+
             return u;
         }
 
@@ -142,6 +158,7 @@ namespace Brasanix.Core
             BrasanixParamKind.Length => LengthToInternal,
             BrasanixParamKind.Angle => AngleToInternal,
             BrasanixParamKind.Area => AreaToInternal,
+            BrasanixParamKind.Volume => VolumeToInternal,
             _ => 1.0,
         };
 
@@ -150,6 +167,7 @@ namespace Brasanix.Core
             BrasanixParamKind.Length => LengthLabel,
             BrasanixParamKind.Angle => AngleLabel,
             BrasanixParamKind.Area => AreaLabel,
+            BrasanixParamKind.Volume => VolumeLabel,
             _ => string.Empty,
         };
 

@@ -139,6 +139,7 @@ namespace Brasanix.Module.Flex.Engine
                 case BrasanixParamKind.Length:
                 case BrasanixParamKind.Angle:
                 case BrasanixParamKind.Area:
+                case BrasanixParamKind.Volume:
                 case BrasanixParamKind.Number:
                     fm.Set(parameter, info.ToRevit(ToDouble(value)));
                     break;

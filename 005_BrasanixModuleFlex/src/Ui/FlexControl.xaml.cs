@@ -654,6 +654,7 @@ namespace Brasanix.Module.Flex.Ui
             {
                 case BrasanixParamKind.Length:
                 case BrasanixParamKind.Area:
+                case BrasanixParamKind.Volume:
                 case BrasanixParamKind.Number:
                 case BrasanixParamKind.Angle:
                     return new DimRow(p);

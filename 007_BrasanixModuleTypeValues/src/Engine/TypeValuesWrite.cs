@@ -201,6 +201,7 @@ public static class TypeValuesWrite
             case BrasanixParamKind.Length:
             case BrasanixParamKind.Angle:
             case BrasanixParamKind.Area:
+            case BrasanixParamKind.Volume:
             case BrasanixParamKind.Number:
                 var v = TypeNumber.Parse(text)
                     ?? throw new InvalidOperationException("Значение не число");

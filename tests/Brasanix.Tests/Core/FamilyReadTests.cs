@@ -19,7 +19,7 @@ public class FamilyReadTests
         { SpecTypeId.Length, BrasanixParamKind.Length },
         { SpecTypeId.Angle, BrasanixParamKind.Angle },
         { SpecTypeId.Area, BrasanixParamKind.Area },
-        { SpecTypeId.Volume, BrasanixParamKind.Number },
+        { SpecTypeId.Volume, BrasanixParamKind.Volume },
         { SpecTypeId.Boolean.YesNo, BrasanixParamKind.YesNo },
         { SpecTypeId.Int.Integer, BrasanixParamKind.Integer },
         { SpecTypeId.String.Text, BrasanixParamKind.Text },

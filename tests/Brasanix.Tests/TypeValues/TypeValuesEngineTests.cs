@@ -96,6 +96,20 @@ public class TypeValuesEngineTests
     }
 
     [Fact]
+    public void Volume_ReadsAndWritesInCubicMetres()
+    {
+        const double M3 = 1 / 0.028316846592;
+        var doc = Family();
+        var fm = doc.FamilyManager;
+        fm.Set(fm.AddParameter("Объём", GroupTypeId.Data, SpecTypeId.Volume, false), 1 * M3);
+        var snap = TypeValuesRead.Read(doc);
+
+        Assert.Equal(("м³", "1"), (snap.Params.Single(p => p.Name == "Объём").Caption, snap.Types[1].Value("Объём")));
+        TypeValuesWrite.Apply(doc, snap.Params, new List<WriteItem> { Edit("B", ("Объём", "2")) }, null);
+        Assert.Equal(2 * M3, Type(doc, "B").AsDouble(Param(doc, "Объём")).Value, 9);
+    }
+
+    [Fact]
     public void Write_DeletesRenamesAndCopiesTypes_ReportingARefusedValue()
     {
         var doc = Family();
