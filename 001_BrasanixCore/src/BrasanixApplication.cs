@@ -129,12 +129,18 @@ namespace Brasanix.Core
             }
         }
 
-        private static PushButtonData ButtonData(Type type, BrasanixCommandAttribute meta) =>
-            new PushButtonData(type.FullName, meta.Title, type.Assembly.Location, type.FullName)
+        private static PushButtonData ButtonData(Type type, BrasanixCommandAttribute meta)
+        {
+            var data = new PushButtonData(type.FullName, meta.Title, type.Assembly.Location, type.FullName)
             {
                 ToolTip = meta.Tooltip,
                 LongDescription = meta.LongDescription,
             };
+            // Scope: кнопка доступна только в семействе или только в проекте; Any — как решит хост.
+            if (meta.Scope == BrasanixScope.Family) data.AvailabilityClassName = typeof(FamilyOnlyAvailability).FullName;
+            if (meta.Scope == BrasanixScope.Project) data.AvailabilityClassName = typeof(ProjectOnlyAvailability).FullName;
+            return data;
+        }
 
         /// <summary>
         /// Версия, что стартует, отличается от прошлой запущенной — значит, было обновление:

@@ -105,6 +105,9 @@ namespace Autodesk.Revit.DB
         public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
+    /// <summary>Категории выделенного, что хост даёт проверке доступности команды.</summary>
+    public partial class CategorySet { }
+
     public enum BuiltInCategory : long
     {
         INVALID = -1,

@@ -12,6 +12,12 @@ namespace Autodesk.Revit.UI
         Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
     }
 
+    /// <summary>Доступна ли кнопка сейчас: хост спрашивает класс, названный в AvailabilityClassName.</summary>
+    public interface IExternalCommandAvailability
+    {
+        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+    }
+
     public interface IExternalApplication
     {
         Result OnStartup(UIControlledApplication application);

@@ -74,6 +74,7 @@ namespace Autodesk.Revit.UI
     {
         public string AssemblyName { get; internal set; }
         public string ClassName { get; internal set; }
+        public string AvailabilityClassName { get; internal set; }
     }
 
     public partial class PulldownButton : RibbonItem
@@ -110,11 +111,12 @@ namespace Autodesk.Revit.UI
 
         public string AssemblyName { get; }
         public string ClassName { get; }
+        public string AvailabilityClassName { get; set; }
 
         internal override RibbonItem Build() => new PushButton
         {
             Name = Name, ItemText = Text, ToolTip = ToolTip, LongDescription = LongDescription,
-            AssemblyName = AssemblyName, ClassName = ClassName,
+            AssemblyName = AssemblyName, ClassName = ClassName, AvailabilityClassName = AvailabilityClassName,
         };
     }
 

@@ -80,7 +80,7 @@ public partial class ReportWindow : Window
     /// <summary>Исправляет выделенные строки, а без выделения — все исправимые находки.</summary>
     void Fix_Click(object sender, RoutedEventArgs e)
     {
-        var picked = Rows.SelectedItems.OfType<FindingRow>().Select(r => r.Finding).Where(f => f.Fixable).ToList();
+        var picked = Rows.SelectedItems.OfType<FindingRow>().Select(r => r.Finding).ToList();
         var findings = picked.Count > 0 ? picked : _report.Findings.Where(f => f.Fixable).ToList();
         try
         {

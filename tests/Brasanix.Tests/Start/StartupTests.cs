@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Brasanix.Core;
 
@@ -29,6 +30,16 @@ public class StartupTests
         Assert.Equal("Удалить лишнее", pulldown.ItemText);
         Assert.Equal(new[] { "Импортированный CAD", "Лишние параметры", "Неиспользуемые материалы" },
                      pulldown.GetItems().Select(b => b.ItemText));
+        // Scope = Family: кнопка доступна только в семействе; Any — доступность решает хост.
+        Assert.Null(((PushButton)checks[0]).AvailabilityClassName);
+        string only = pulldown.GetItems().Single(b => b.ItemText == "Лишние параметры").AvailabilityClassName;
+        var availability = (IExternalCommandAvailability)Activator.CreateInstance(
+            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(only)).First(t => t != null));
+        var ui = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+        ui.ActiveUIDocument = new UIDocument(new Document("Дверь", true));
+        Assert.True(availability.IsCommandAvailable(ui, null));
+        ui.ActiveUIDocument = new UIDocument(new Document("Проект", false));
+        Assert.False(availability.IsCommandAvailable(ui, null));
         var values = (PushButton)panels.Single(p => p.Name == "Дополнительно").GetItems().Single(i => i.ItemText == "Значения типов");
         Assert.Equal("Значения типоразмеров таблицей: правка пачкой и обмен с Excel", values.ToolTip);
         Assert.StartsWith("Строки — типоразмеры", values.LongDescription);
