@@ -2281,12 +2281,17 @@ public partial class LibraryControl
             var window = new LibrarySettingsWindow(_config.Clone(), _index, section);
             BrasanixTheme.Register(window.Resources);
             RevitWindow.SetOwner(window, _app);
-            if (window.ShowDialog() != true) return;
+            if (window.ShowDialog() != true)
+            {
+                // Индекс уже сброшен в окне: собрать его заново и после «Отмены».
+                if (window.RebuildRequested) OpenActiveSource(forceMeta: true);
+                return;
+            }
 
             _config = window.Result;
             _config.Save();
             ApplyView();
-            OpenActiveSource();
+            OpenActiveSource(forceMeta: window.RebuildRequested);
             // The Revit version can change with the active file, so project state is re-read after
             // settings change.
             RefreshProject(); // признак «не подходит по версии» следует текущему файлу

@@ -58,6 +58,25 @@ public class LoadQueueTests
     }
 
     [Fact]
+    public void Without_overwrite_the_family_already_in_the_project_stays()
+    {
+        var app = new Application();
+        var project = app.Open(new Document("Проект", false));
+        var ui = new UIApplication(app) { ActiveUIDocument = new UIDocument(project) };
+        var source = FamilyFile(app, "Дверь однопольная", "800x2100");
+        var queue = new LoadQueue();
+        Run(ui, queue, new LoadRequest { Path = source.PathName, Name = "Дверь однопольная" });
+        var family = project.Elements.OfType<Family>().Single();
+        source.FamilyManager.NewType("700x2100");
+
+        var again = Run(ui, queue, new LoadRequest { Path = source.PathName, Name = "Дверь однопольная", Overwrite = false });
+
+        Assert.False(Assert.Single(again).Ok);
+        Assert.Same(family, project.Elements.OfType<Family>().Single());
+        Assert.Equal(new[] { "800x2100" }, family.GetFamilySymbolIds().Select(id => project.GetElement(id).Name));
+    }
+
+    [Fact]
     public void Load_and_place_activates_the_chosen_type_and_places_it()
     {
         var app = new Application();
