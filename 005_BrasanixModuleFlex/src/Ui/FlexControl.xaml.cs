@@ -880,13 +880,14 @@ namespace Brasanix.Module.Flex.Ui
             _typeGoing = null;
             _typeNext = null;
 
-            // On failure the list is redrawn from the unchanged _types, so the current mark stays
-            // on the type that was active before.
+            // On failure the trial is already rolled back: the rows and the type list are read
+            // again from the document as it now is, so the current mark stays on the type that
+            // was active before and no trial value is left on screen.
             if (error != null)
             {
+                Load(true, fresh);
                 ShowNote("err", "Типоразмер не переключился", name + ": " + error);
                 Status("err", "не удалось переключиться на " + name);
-                ShowTypes();
                 return;
             }
 

@@ -27,8 +27,8 @@ public class FamilyNameCheck : IBrasanixCheck
         if (string.IsNullOrEmpty(name)) return;
 
         var problems = Names.Problems(name, s.MaxNameLength, s.ForbiddenChars, s);
-        // Одно готовое имя на все правила: в буфер ляжет одна строка, а не по строке на находку.
-        string clean = Names.ApplyRules(name, problems.Where(p => p.Rule != null).Select(p => p.Rule).ToList());
+        // Одно готовое имя на все правила, и алфавитов тоже: в буфер ляжет одна строка, а не по строке на находку.
+        string clean = Names.CleanFamilyName(name, s);
         foreach (var p in problems)
         {
             // Без правила чинить нечем: пустое исправление перекрывает то, что в атрибуте.
@@ -173,7 +173,7 @@ public class MixedAlphabetCheck : IBrasanixCheck
         if (!string.IsNullOrEmpty(name))
         {
             var words = Names.MixedWords(name, s);
-            string clean = Names.ApplyRules(name, words.Where(w => w.Fixed != null).Select(w => Names.ReplaceRule(w.Word, w.Fixed)).ToList());
+            string clean = Names.CleanFamilyName(name, s);
             foreach (var w in words)
             {
                 ctx.Report(Message(w.Word), Details(w.Word, w.Fixed),

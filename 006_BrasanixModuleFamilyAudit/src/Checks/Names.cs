@@ -73,6 +73,14 @@ public static class Names
             : name;
     }
 
+    /// <summary>
+    /// Готовое имя семейства по всем правилам сразу — пробелы и буквы-двойники: одно и то же у
+    /// проверки имени и проверки алфавитов, чтобы в буфер легла одна строка.
+    /// </summary>
+    internal static string CleanFamilyName(string name, AuditSettings s)
+        => ApplyRules(name, Problems(name, int.MaxValue, null, s).Where(p => p.Rule != null).Select(p => p.Rule)
+            .Concat(MixedWords(name, s).Where(w => w.Fixed != null).Select(w => ReplaceRule(w.Word, w.Fixed))).ToList());
+
     /// <summary>Данные находки по типу — то, что читают RenameTypesFix и строка находки.</summary>
     internal static IDictionary<string, string> TypeData(string type, string rule, string clean)
         => new Dictionary<string, string> { [TypeKey] = type, [RuleKey] = rule, [CleanKey] = clean };

@@ -21,6 +21,10 @@ public class NamingTests
 
         Assert.StartsWith("Имя длиннее 50 знаков", Assert.Single(new Fam(new string('Д', 51)).Find("fam.name.family")).Message);
         Assert.Empty(new Fam("Дверь_900х2100").Find("fam.name.family"));
+
+        // Пробелы и латинская C: обе проверки дают одно готовое имя.
+        var both = new Fam("Дверь  Cтандарт").Run("fam.name.family", "fam.name.mixed-alphabet").Findings;
+        Assert.Equal(new[] { "Дверь Стандарт" }, both.Select(x => x.Get("clean-name")).Distinct());
     }
 
     [Fact]
