@@ -111,12 +111,10 @@ namespace Autodesk.Revit.DB
     public partial class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor;
-        public bool ForcedModalHandling { get; private set; } = true;
-        public bool ClearAfterRollback { get; private set; }
 
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public FailureHandlingOptions SetForcedModalHandling(bool value) { ForcedModalHandling = value; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool value) { ClearAfterRollback = value; return this; }
+        public FailureHandlingOptions SetForcedModalHandling(bool value) => this;
+        public FailureHandlingOptions SetClearAfterRollback(bool value) => this;
     }
 
     public partial class FailureMessageAccessor

@@ -37,7 +37,6 @@ namespace Autodesk.Revit.DB
         public int AsInteger() => _value is int i ? i : 0;
         public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
 
-        public bool Set(int value) => Put(StorageType.Integer, value);
         public bool Set(ElementId value) => Put(StorageType.ElementId, value);
 
         private bool Put(StorageType storage, object value)
@@ -55,7 +54,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -152,9 +150,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly SortedDictionary<string, Category> _items = new SortedDictionary<string, Category>(StringComparer.Ordinal);
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(string key, Category item) { if (_items.ContainsKey(key)) return false; _items[key] = item; return true; }
-        public bool Contains(string key) => _items.ContainsKey(key);
         public IEnumerator GetEnumerator() => _items.Values.ToList().GetEnumerator();
     }
 

@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
     public partial class BasicFileInfo : IDisposable
     {
         /// <summary>Стенд-ин: версия, которой «сохранены» файлы.</summary>
-        public static string CurrentFormat { get; set; } = "2025";
+        public static string CurrentFormat { get; } = "2025";
 
         private BasicFileInfo(string format) { Format = format; }
 

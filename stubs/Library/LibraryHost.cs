@@ -67,11 +67,11 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Electrical { public partial class ElectricalSystem : Element { } }
 namespace Autodesk.Revit.DB.Mechanical { public partial class MechanicalSystem : Element { } }
 namespace Autodesk.Revit.DB.Plumbing { public partial class PipingSystem : Element { } }
-namespace Autodesk.Revit.DB.Structure { public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming } }
+namespace Autodesk.Revit.DB.Structure { public enum StructuralType { } }
 
 namespace Autodesk.Revit.UI
 {
-    public enum PostableCommand { Undo, Redo }
+    public enum PostableCommand { Undo }
 
     public partial class RevitCommandId
     {
@@ -84,10 +84,8 @@ namespace Autodesk.Revit.UI
 
     public partial class UIApplication
     {
-        /// <summary>Стенд-ин: поставленные команды; хост выполнил бы их после обработчика.</summary>
-        public List<RevitCommandId> Posted { get; } = new List<RevitCommandId>();
-
-        public void PostCommand(RevitCommandId commandId) => Posted.Add(commandId);
+        /// <summary>Стенд-ин: хост выполнил бы команду после обработчика; здесь её некому выполнить.</summary>
+        public void PostCommand(RevitCommandId commandId) { }
     }
 
     public partial class UIDocument

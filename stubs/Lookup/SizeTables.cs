@@ -99,7 +99,9 @@ namespace Autodesk.Revit.DB
             var lines = Split(File.ReadAllText(filePath));
             if (lines.Count == 0) { err.FamilySizeTableErrorType = FamilySizeTableErrorType.InvalidHeader; return false; }
 
-            var columns = new List<FamilySizeTableColumn> { new FamilySizeTableColumn(lines[0][0], "", "", "") };
+            // Ключевой столбец — имена строк: без типа, имя — из заголовка, как у остальных.
+            var key = lines[0][0].Split(new[] { "##" }, StringSplitOptions.None)[0].Trim();
+            var columns = new List<FamilySizeTableColumn> { new FamilySizeTableColumn(lines[0][0], key, "", "") };
             for (int c = 1; c < lines[0].Count; c++)
             {
                 var parts = lines[0][c].Split(new[] { "##" }, StringSplitOptions.None);

@@ -56,10 +56,8 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
 
-        /// <summary>Стенд-ин: последние показанные элементы.</summary>
-        public ICollection<ElementId> Shown { get; private set; } = new List<ElementId>();
-
-        public void ShowElements(ICollection<ElementId> elementIds) => Shown = new List<ElementId>(elementIds);
+        /// <summary>Стенд-ин: вида нет — показывать элементы негде.</summary>
+        public void ShowElements(ICollection<ElementId> elementIds) { }
         public void RefreshActiveView() { }
     }
 
@@ -86,9 +84,6 @@ namespace Autodesk.Revit.UI
             lock (Shown) Shown.Add(this);
             return DefaultButton != TaskDialogResult.None ? DefaultButton : TaskDialogResult.Close;
         }
-
-        public static TaskDialogResult Show(string title, string mainInstruction) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
     }
 }
 
@@ -96,7 +91,7 @@ namespace Autodesk.Revit.UI.Selection
 {
     public partial class Selection
     {
-        private ICollection<ElementId> _ids = new List<ElementId>();
-        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = new List<ElementId>(elementIds);
+        /// <summary>Стенд-ин: вида нет — выделять не в чем.</summary>
+        public void SetElementIds(ICollection<ElementId> elementIds) { }
     }
 }

@@ -54,12 +54,6 @@ namespace Autodesk.Revit.UI
 
         public event EventHandler<IdlingEventArgs> Idling;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
-
-        /// <summary>Стенд-ин: хост простаивает — sender это UIApplication.</summary>
-        public void RaiseIdling(UIApplication uiApp) => Idling?.Invoke(uiApp, new IdlingEventArgs());
-
-        public void RaiseViewActivated(UIApplication uiApp, Document doc) =>
-            ViewActivated?.Invoke(uiApp, new ViewActivatedEventArgs(doc));
     }
 
     public partial class RibbonItem
@@ -137,7 +131,6 @@ namespace Autodesk.Revit.UI
         internal RibbonPanel(string name) { Name = name; }
 
         public string Name { get; }
-        public string Title { get; set; }
 
         public RibbonItem AddItem(RibbonItemData data)
         {
@@ -285,18 +278,11 @@ namespace Autodesk.Revit.ApplicationServices
     public partial class ControlledApplication
     {
         public Application Application { get; } = new Application();
-        public string VersionNumber => Application.VersionNumber;
 
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
-
-        // Стенд-ин: хост поднимает события.
-        public void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(Application, new DocumentOpenedEventArgs(doc));
-        public void RaiseDocumentClosing(Document doc) => DocumentClosing?.Invoke(Application, new DocumentClosingEventArgs(doc));
-        public void RaiseDocumentClosed() => DocumentClosed?.Invoke(Application, new DocumentClosedEventArgs());
-        public void RaiseDocumentChanged(Document doc) => DocumentChanged?.Invoke(Application, new DocumentChangedEventArgs(doc));
     }
 }
 

@@ -10,8 +10,6 @@ public sealed class RfaStreams
     public byte[] Atom;
     /// <summary>Поток BasicFileInfo: текст UTF-16 с версией Revit.</summary>
     public byte[] Info;
-    /// <summary>Поток RevitPreview4.0, если его просили.</summary>
-    public byte[] Preview;
 }
 
 /// <summary>
@@ -35,7 +33,6 @@ public static class RfaFile
         using var root = RootStorage.OpenRead(path);
         streams.Atom = ReadStream(root, AtomStream);
         streams.Info = ReadStream(root, InfoStream);
-        if (wantPreview) streams.Preview = ReadStream(root, PreviewStream);
         return streams;
     }
 

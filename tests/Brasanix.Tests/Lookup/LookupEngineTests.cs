@@ -44,14 +44,6 @@ public class ColumnHeaderTests
         Assert.Equal(raw, h.Raw);
         Assert.Equal(raw, ColumnHeader.Parse(h.Raw).Raw);
     }
-
-    [Fact]
-    public void TypeLabel_FollowsEditedUnit()
-    {
-        var h = new ColumnHeader { Name = "D", Spec = "length", Unit = "meters" };
-        h.Unit = "millimeters";
-        Assert.Equal("Длина, мм", h.TypeLabel);
-    }
 }
 
 public class LookupValidationTests

@@ -62,7 +62,7 @@ public class LookupIoTests
     {
         var doc = WithTables(("A", Pipes), ("B", Pipes), ("C", Pipes));
         var snap = LookupIo.Read(doc);
-        var a = snap.Tables.Single(t => t.Name == "A"); a.Rows[0][1] = "99";
+        var a = snap.Tables.Single(t => t.Name == "A"); a.Rows[0][1] = "99"; a.Columns[0] = ColumnHeader.Parse("Типоразмер");
         var b = snap.Tables.Single(t => t.Name == "B"); b.Name = "B2";
         var c = snap.Tables.Single(t => t.Name == "C"); c.Deleted = true;
         var added = LookupTable.NewEmpty("Новая");
@@ -77,6 +77,7 @@ public class LookupIoTests
         Assert.Contains("«Без типа»", fail.Reason);
         Assert.True(res.Bad);
         Assert.Contains("Не принято 1", res.Summary);
+        Assert.Empty(res.Warnings);
 
         var back = LookupIo.Read(doc).Tables;
         Assert.Equal(new[] { "A", "B2", "Новая" }, back.Select(t => t.Name).OrderBy(n => n, StringComparer.Ordinal));
