@@ -130,7 +130,8 @@ namespace Brasanix.Core
                 options.Progress?.Report("Проверка " + name, 0, 1);
                 // The active family document is checked live, with its saved path if any; mutating
                 // checks run only when it is writable.
-                RunChecks(familyChecks, doc, null, name, report, timings,
+                RunChecks(familyChecks.Where(c => Applies(c, doc.OwnerFamily?.FamilyCategory)).ToList(),
+                          doc, null, name, report, timings,
                           string.IsNullOrEmpty(doc.PathName) ? null : doc.PathName,
                           live: true, allowMutating: !doc.IsReadOnly, progress: options.Progress);
                 // Assigned rather than incremented because this branch returns and checks only
