@@ -27,15 +27,17 @@ public sealed class BrasanixBlockResult
 public static class BrasanixSheetBlock
 {
     /// <summary>Буфер в блок. Перевод строки в любом виде сводится к одному, пустые
-    /// строки, в том числе хвостовая, пропускаются.</summary>
+    /// строки внутри блока сохраняются, отбрасывается только хвостовой перевод строки.</summary>
     public static List<List<string>> Split(string text)
     {
         var rows = new List<List<string>>();
         if (string.IsNullOrEmpty(text)) return rows;
         // Windows, old Mac and Unix line ends all collapse to "\n" before splitting, so
         // "a\r\nb\rc" gives three rows and no row ends in a stray '\r'.
-        foreach (var line in text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n'))
-            if (line.Length > 0) rows.Add(line.Split('\t').ToList());
+        var all = text.Replace("\r\n", "\n").Replace("\r", "\n");
+        if (all.EndsWith("\n")) all = all.Substring(0, all.Length - 1);
+        foreach (var line in all.Split('\n'))
+            rows.Add(line.Split('\t').ToList());
         return rows;
     }
 
