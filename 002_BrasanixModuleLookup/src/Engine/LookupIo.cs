@@ -280,6 +280,10 @@ namespace Brasanix.Module.Lookup.Engine
         /// </summary>
         static void Import(Document doc, FamilySizeTableManager mgr, LookupTable table, ApplyResult res)
         {
+            // The name goes to Revit as the file name, so a name the file system refuses is not
+            // written anywhere; the table fails as LookupValidation already warns.
+            if (table.Name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                throw new InvalidOperationException("в имени недопустимые символы — файловая система такое имя не примет");
             var path  = Path.Combine(LookupIo.ExchangeDir, table.Name + ".csv");
             var text  = table.ToCsv();
             var texts = NonAscii(table);
