@@ -856,6 +856,7 @@ public partial class LookupWindow : Window, IBrasanixSheet
                 "Brasanix · Таблицы выбора", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
             return;
 
+        Push();
         _current.RemoveColumn(_col);
         // Clamp the selection so it stays on an existing column after removal.
         _col = Math.Min(_col, _current.Columns.Count - 1);
@@ -922,6 +923,8 @@ public partial class LookupWindow : Window, IBrasanixSheet
 
         // Только после подтверждения — единственное место, где вид остаётся порядком таблицы.
         Push();
+        // Clear the search so rows hidden by the filter are written back too.
+        Search.Text = "";
         // Rows are written back in the view's current order.
         _current.Rows = _rowView.Cast<GridRow>().Select(r => r.Row).ToList();
         DropSort();
