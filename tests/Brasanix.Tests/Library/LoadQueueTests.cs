@@ -96,6 +96,21 @@ public class LoadQueueTests
     }
 
     [Fact]
+    public void Each_deferred_request_of_one_pass_gets_its_result()
+    {
+        var app = new Application();
+        var project = app.Open(new Document("Проект", false));
+        var ui = new UIApplication(app) { ActiveUIDocument = new UIDocument(project) };
+
+        var results = Run(ui, new LoadQueue(),
+            new LoadRequest { Action = FamilyAction.OpenFile, Path = "/lib/Дверь.rfa", Name = "Дверь" },
+            new LoadRequest { Action = FamilyAction.OpenFile, Path = "/lib/Окно.rfa", Name = "Окно" });
+
+        Assert.Equal(new[] { "Дверь", "Окно" }, results.Select(r => r.Name));
+        Assert.All(results, r => Assert.Equal("файла нет на месте", r.Problem));
+    }
+
+    [Fact]
     public void Without_a_document_requests_come_back_failed()
     {
         var app = new Application();
