@@ -61,9 +61,10 @@ namespace Brasanix.Module.Formula.Engine
             if ((bad = UnknownName(f, engine.Snapshot)) != null) return bad;
             if ((bad = InstanceInType(target, f, engine.Snapshot)) != null) return bad;
 
-            // The cycle is looked for in the stored formulas from engine.FormulaOf, starting from
-            // the target's name, before evaluation, so the message can show the whole chain.
-            List<string> cycle = CyclePath(target.Name, engine.Snapshot, engine.FormulaOf);
+            // The cycle is looked for in the stored formulas from engine.FormulaOf, with the draft
+            // standing in for the target's own formula, starting from the target's name, before
+            // evaluation, so the message can show the whole chain.
+            List<string> cycle = CyclePath(target.Name, engine.Snapshot, n => n == target.Name ? f : engine.FormulaOf(n));
             if (cycle != null)
                 return new Diag
                 {

@@ -37,7 +37,7 @@ public class FormulaDiagnosticsTests
     [InlineData("Ширина", "Ширина) + 1", "Лишняя закрывающая скобка")]
     [InlineData("Ширина", "max(Ширина, 1)", "Функции «max» в Revit нет")]
     [InlineData("Ширина", "Зазор * 2", "Параметр экземпляра в формуле типа")]
-    [InlineData("Ширина", "Ширина / Высота", "Результат не подходит параметру")]
+    [InlineData("Зазор", "Ширина / Высота", "Результат не подходит параметру")]
     [InlineData("Петли", "1", "Результат не подходит параметру")]
     [InlineData("Отчётный", "Ширина", "Параметр не принимает формулу")]
     [InlineData("Створки", "Ширина / 0", "Формула не считается")]
@@ -61,7 +61,7 @@ public class FormulaDiagnosticsTests
     [Fact]
     public void CleanFormulaListsWhatItUses()
     {
-        var d = Check("Ширина", "Высота / 2 + 10");
+        var d = Check("Зазор", "Высота / 2 + 10");
         Assert.Equal(DiagKind.Ok, d.Kind);
         Assert.Contains("Использует 1: Высота", d.Text);
         Assert.Contains("Голые числа Revit допишет как «мм»", d.Text);
