@@ -204,9 +204,11 @@ namespace Brasanix.Module.Formula.Engine
                     NumberStyles.Float, CultureInfo.InvariantCulture, out var n))
                 return key.IsText && string.Equals((cell ?? string.Empty).Trim(), key.Str, StringComparison.CurrentCultureIgnoreCase);
             var cellVal = WithUnit(n, unit);
-            // A numeric cell is compared with key.Num even when the key is text, because text keys
-            // hold Num 0.
-            return Math.Abs(cellVal.Num - key.Num) < 1e-9;
+            var keyVal = key.Bare ? WithUnit(key.Num, unit) : key;
+            Align(ref cellVal, ref keyVal, null);
+            // A numeric cell is compared with the key's number even when the key is text, because
+            // text keys hold Num 0.
+            return Math.Abs(cellVal.Num - keyVal.Num) < 1e-9;
         }
 
         // ----------------------------- грамматика -----------------------------

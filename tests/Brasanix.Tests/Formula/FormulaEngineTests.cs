@@ -28,6 +28,7 @@ public class FormulaEngineTests
     [InlineData("sin(90) + cos(0) + log(100) + Угол / 1°", "Створки", 0, "94")]
     [InlineData("size_lookup(Размеры дверей, \"Высота\", 2000 мм, Ширина)", "Высота", 0, "2100 мм")]
     [InlineData("size_lookup(Размеры дверей, \"Высота\", 2000 мм, Ширина)", "Высота", 1, "2000 мм")]
+    [InlineData("size_lookup(Размеры дверей, \"Высота\", 2000 мм, 800)", "Высота", 0, "2200 мм")]
     public void Evaluates(string formula, string target, int type, string shown)
         => Assert.Equal(shown, Calc(formula, target, type));
 
