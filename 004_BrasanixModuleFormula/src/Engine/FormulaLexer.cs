@@ -242,8 +242,8 @@ public static class FormulaLexer
     }
 
     /// <summary>
-    /// Голое имя: одни неизвестные слова, возможны пробелы и числа. Скобка или оператор означает,
-    /// что это не имя, а выражение.
+    /// Голое имя: одни неизвестные слова, возможны пробелы, числа и дефисы. Скобка или другой
+    /// оператор означает, что это не имя, а выражение.
     /// </summary>
     private static bool Bare(List<Tok> toks, int first, int last)
     {
@@ -253,6 +253,7 @@ public static class FormulaLexer
             var kind = toks[k].Kind;
             if (kind == TokKind.Unknown) { name = true; continue; }
             if (kind == TokKind.Space || kind == TokKind.Number) continue;
+            if (kind == TokKind.Op && toks[k].Text == "-") continue;
             return false;
         }
         // Spaces and numbers alone are not a name: "size_lookup(12, …)" is not folded.

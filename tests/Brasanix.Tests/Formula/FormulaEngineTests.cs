@@ -48,6 +48,7 @@ public class FormulaEngineTests
     [InlineData("Материал", "материал или картинка")]
     [InlineData("not(Петли, Петли)", "должно быть 1")]
     [InlineData("size_lookup(Окна, \"Высота\", 0, Ширина)", "Таблицы «Окна» в семействе нет")]
+    [InlineData("size_lookup(Окна - 2, \"Высота\", 0, Ширина)", "Таблицы «Окна - 2» в семействе нет")]
     [InlineData("size_lookup(Размеры дверей, \"Глубина\", 0, Ширина)", "нет столбца «Глубина»")]
     public void RefusesWithReason(string formula, string reason)
         => Assert.Contains(reason, Assert.Throws<FormulaError>(() => Engine.Eval(formula, 0)).Message);
