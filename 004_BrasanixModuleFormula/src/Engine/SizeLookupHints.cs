@@ -56,7 +56,11 @@ public static class SizeLookupHints
 
         int depth = 0;
         int open = -1;
-        for (int i = caret - 1; i >= 0; i--)
+        int from = caret - 1;
+        // An odd number of quotes before the caret means the caret is inside quoted text; the scan
+        // starts left of its opening quote.
+        if (text.Take(caret).Count(ch => ch == '"') % 2 == 1) from = text.LastIndexOf('"', caret - 1) - 1;
+        for (int i = from; i >= 0; i--)
         {
             char c = text[i];
             // Walking left, a quote jumps to the matching opening quote; an unpaired quote runs i

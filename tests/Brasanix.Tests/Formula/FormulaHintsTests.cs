@@ -16,5 +16,9 @@ public class FormulaHintsTests
         Assert.Equal("ключ 1: Ширина", SizeLookupHints.Title(spot.Arg, table));
         Assert.Equal("Ширина", SizeLookupHints.Schema(spot, table).Single(p => p.Current).Text);
         Assert.False(SizeLookupHints.At(text, 4).Inside);
+
+        const string quoted = "size_lookup(Размеры дверей, \"Выс";
+        spot = SizeLookupHints.At(quoted, quoted.Length);
+        Assert.Equal((true, 1, "Выс"), (spot.Inside, spot.Arg, spot.Column));
     }
 }
