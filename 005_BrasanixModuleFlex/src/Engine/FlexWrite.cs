@@ -180,6 +180,11 @@ namespace Brasanix.Module.Flex.Engine
 
             if (run.Broken.Count == 0)
             {
+                if (run.Canceled)
+                {
+                    return "Прогон прерван — до остановки ни один параметр не сломался, за " + run.Milliseconds + " мс.";
+                }
+
                 // The count given is of the candidates, not of those actually tried, since some
                 // may be skipped for an empty range.
                 return "Все " + run.Total + " держат края своих рамок — за " + run.Milliseconds + " мс. Расширьте рамки, если хотите искать дальше.";
