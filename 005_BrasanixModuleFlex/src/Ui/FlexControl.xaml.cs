@@ -195,9 +195,10 @@ namespace Brasanix.Module.Flex.Ui
             // assuming names are unique.
             if (fresh.Params.Count != _params.Count) return true;
             if (fresh.Formulas.Count != _formulas.Count) return true;
-            // Types are compared by count only. A renamed type with the same count goes through
-            // the reload path, and SyncTypes matches it by name.
+            // Types are compared by count and by name. A renamed type leads to a full rebuild.
             if (fresh.Types.Count != _types.Count) return true;
+            var typeNames = new HashSet<string>(_types.Select(t => t.Name), StringComparer.Ordinal);
+            if (fresh.Types.Any(n => !typeNames.Contains(n))) return true;
 
             var names = new HashSet<string>(_params.Select(r => r.Name), StringComparer.Ordinal);
             if (fresh.Params.Any(p => !names.Contains(p.Name))) return true;
@@ -1225,8 +1226,24 @@ namespace Brasanix.Module.Flex.Ui
                 var forgot = byRule ? BoundsStore.ForgetAll() : 0;
 
                 // Сбросить ключ — панель соберётся заново уже с новыми настройками.
-                _key = string.Empty;
-                Sync();
+                if (_try.Open && _queue != null)
+                {
+                    _queue.Post(app =>
+                    {
+                        _ours = true;
+                        try
+                        {
+                            RollBackTry(app);
+                            OnUi(() => { _key = string.Empty; Sync(); });
+                        }
+                        finally { _ours = false; }
+                    });
+                }
+                else
+                {
+                    _key = string.Empty;
+                    Sync();
+                }
 
                 if (forgot > 0) ShowNote("info", "Настройки применены",
                     "Рамки пересчитаны по новому правилу. Правленые руками забыты — семейств: " + forgot
