@@ -101,8 +101,8 @@ public sealed class FamilyStats
             s.Parameters = pars.Count;
             s.SharedParameters = pars.Count(p => p.IsShared);
             s.Formulas = pars.Count(p => !string.IsNullOrEmpty(p.Formula));
-            // Types with an empty name are left out of the count.
-            s.Types = fm.Types.Cast<FamilyType>().Count(t => !string.IsNullOrEmpty(t.Name));
+            // Types with an empty or blank name are left out of the count.
+            s.Types = fm.Types.Cast<FamilyType>().Count(t => !string.IsNullOrWhiteSpace(t.Name));
         });
 
         Try(() =>

@@ -20,7 +20,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
             FamilyManager fm = ctx.Document.FamilyManager;
             // Unnamed types are ignored, so a family that has only the unnamed default type still
             // counts as having none.
-            int named = fm.Types.Cast<FamilyType>().Count(t => !string.IsNullOrEmpty(t.Name));
+            int named = fm.Types.Cast<FamilyType>().Count(t => !string.IsNullOrWhiteSpace(t.Name));
             if (named > 0) return;
 
             ctx.Report("В семействе не создано ни одного типа",
@@ -50,7 +50,7 @@ namespace Brasanix.Module.FamilyAudit.Checks
 
             // Unnamed types are excluded the same way as in NoTypesCheck; fewer than two named
             // types cannot have duplicates.
-            List<FamilyType> types = fm.Types.Cast<FamilyType>().Where(t => !string.IsNullOrEmpty(t.Name)).ToList();
+            List<FamilyType> types = fm.Types.Cast<FamilyType>().Where(t => !string.IsNullOrWhiteSpace(t.Name)).ToList();
             if (types.Count < 2) return;
 
             var groups = types.GroupBy(t => Signature(t, parameters)).Where(g => g.Count() > 1);
