@@ -560,7 +560,7 @@ namespace Brasanix.Module.FamilyAudit.Ui
                 box.FontSize = 11.5;
             }
 
-            box.LostFocus += (s, e) =>
+            void Commit()
             {
                 // Unchanged text is not written. This avoids a rebuild and keeps the changed-count
                 // accurate when focus simply passes through the box.
@@ -568,6 +568,15 @@ namespace Brasanix.Module.FamilyAudit.Ui
 
                 field.Write(_draft, box.Text);
                 AfterEdit();
+            }
+
+            box.LostFocus += (s, e) => Commit();
+
+            // A single-line box does not keep Enter, so the default Save can run without the box
+            // losing focus. The text is written first so Save sees it.
+            box.PreviewKeyDown += (s, e) =>
+            {
+                if (!field.Multiline && e.Key == System.Windows.Input.Key.Enter) Commit();
             };
 
             return box;
@@ -730,6 +739,7 @@ namespace Brasanix.Module.FamilyAudit.Ui
             {
                 // Only Enter adds. Other keys type normally.
                 if (e.Key != System.Windows.Input.Key.Enter) return;
+                e.Handled = true;
 
                 // Surrounding spaces are trimmed. Empty or whitespace-only input adds nothing.
                 var value = input.Text.Trim();
