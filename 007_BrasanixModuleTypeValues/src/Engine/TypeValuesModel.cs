@@ -120,15 +120,15 @@ public sealed class TypeValuesSnapshot
 public static class TypeNumber
 {
     /// <summary>
-    /// Rounds to three decimals in the current culture; 1234.0004 prints as 1,234 and 2.5 as 2.5
-    /// with group separators of that culture.
+    /// Rounds to three decimals in the current culture; 1234.0004 prints as 1234 and 2.5 as 2.5
+    /// with the decimal mark of that culture and no group separators.
     /// </summary>
     public static string Text(double value)
     {
         double rounded = System.Math.Round(value, 3);
         if (System.Math.Abs(rounded - System.Math.Round(rounded)) < 1e-9)
-            return System.Math.Round(rounded).ToString("#,0", CultureInfo.CurrentCulture);
-        return rounded.ToString("#,0.###", CultureInfo.CurrentCulture);
+            return System.Math.Round(rounded).ToString("0", CultureInfo.CurrentCulture);
+        return rounded.ToString("0.###", CultureInfo.CurrentCulture);
     }
 
     /// <summary>

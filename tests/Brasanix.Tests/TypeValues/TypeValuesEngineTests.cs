@@ -197,6 +197,15 @@ public class TypeValuesEngineTests
     [InlineData("", null)]
     public void Number_ReadsCommaOrPointAndSpaces(string text, double? value) => Assert.Equal(value, TypeNumber.Parse(text));
 
+    [Fact]
+    public void Number_ShownThenReadBack_KeepsItsValue_InACultureWithCommaGroups()
+    {
+        var was = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+        try { Assert.Equal(1234, TypeNumber.Parse(TypeNumber.Text(1234.0004))); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = was; }
+    }
+
     [Theory]
     [InlineData("Да", true)]
     [InlineData("+", true)]
