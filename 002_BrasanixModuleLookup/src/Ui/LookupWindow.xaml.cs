@@ -1313,9 +1313,9 @@ public partial class LookupWindow : Window, IBrasanixSheet
             ? "Строк " + body.Count + " · столбцов " + wide + " · разделитель " + SepName(separator)
             : "Данных пока нет";
 
-        var mode = ImpMode.SelectedIndex == 0;
+        var replace = ImpMode.SelectedIndex == 0;
         ImpGo.IsEnabled = body.Count > 0;
-        ImpGoLabel.Text = (mode ? "Заменить таблицу (" : "Дописать строк (") + body.Count + ")";
+        ImpGoLabel.Text = (replace ? "Заменить таблицу (" : "Дописать строк (") + body.Count + ")";
     }
 
     static string SepName(char separator) => separator switch

@@ -2028,10 +2028,10 @@ public partial class LibraryControl
         // The suggestion copies the last type's name with " копия". A family with no known types
         // gets its own name with " 1".
         var suggestion = card.Entry.Types.Count > 0 ? card.Entry.Types[^1] + " копия" : card.Name + " 1";
-        var title = Ask.Text(Window.GetWindow(this), Resources, "Новый тип", "Имя нового типоразмера в семействе «" + card.Name + "». Значения параметров скопируются с существующего — дальше правьте как обычно.", suggestion);
-        if (string.IsNullOrEmpty(title)) return;
+        var typeName = Ask.Text(Window.GetWindow(this), Resources, "Новый тип", "Имя нового типоразмера в семействе «" + card.Name + "». Значения параметров скопируются с существующего — дальше правьте как обычно.", suggestion);
+        if (string.IsNullOrEmpty(typeName)) return;
 
-        SendOne(card, FamilyAction.NewType, title);
+        SendOne(card, FamilyAction.NewType, typeName);
     }
 
     private void RenameFamily(FamilyCard card)
@@ -2153,7 +2153,6 @@ public partial class LibraryControl
         // Single actions never clear the batch checkboxes when their result arrives.
         _batch = false;
 
-        var path = card.Entry.Path;
         _queue.Enqueue(new[]
         {
             new LoadRequest
@@ -2161,7 +2160,7 @@ public partial class LibraryControl
                 Action = action,
                 Name = card.Name,
                 NewName = newName,
-                Path = path,
+                Path = card.Entry.Path,
                 DocumentId = card.Entry.DocumentId,
                 TypeNames = typeNames ?? new List<string>()
             }
