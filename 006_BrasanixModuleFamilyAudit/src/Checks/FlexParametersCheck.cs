@@ -97,8 +97,8 @@ public class FlexParametersCheck : IBrasanixCheck
                     ctx.Step($"Флекс: {name} × {scale} — тип «{type.Name}»", candidates, total);
                     runs++;
 
-                    using var _ = new SubTransaction(doc);
-                    _.Start();
+                    using var sub = new SubTransaction(doc);
+                    sub.Start();
                     try
                     {
                         manager.Set(parameter, target);
@@ -123,7 +123,7 @@ public class FlexParametersCheck : IBrasanixCheck
                     }
                     finally
                     {
-                        _.RollBack();
+                        sub.RollBack();
                     }
                 }
             }

@@ -117,11 +117,11 @@ namespace Brasanix.Module.FamilyAudit.Checks
             // reported as critical.
             if (visibilityIsNews)
             {
-                int hidden = after.VisibilityChangesAgainst(before);
-                if (hidden > 0)
+                int changed = after.VisibilityChangesAgainst(before);
+                if (changed > 0)
                 {
                     ctx.ReportObject(subject,
-                        $"Геометрия меняет видимость: форм затронуто {hidden}",
+                        $"Геометрия меняет видимость: форм затронуто {changed}",
                         what + ". Обычно это формула видимости, которая на крайнем значении даёт «нет», и деталь молча исчезает.",
                         Severity.Error);
                 }

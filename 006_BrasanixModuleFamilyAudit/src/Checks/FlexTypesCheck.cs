@@ -51,8 +51,8 @@ public class FlexTypesCheck : IBrasanixCheck
             var type = types[i];
             ctx.Step("Флекс типов: " + type.Name, i, types.Count);
 
-            using var _ = new SubTransaction(doc);
-            _.Start();
+            using var sub = new SubTransaction(doc);
+            sub.Start();
             try
             {
                 manager.CurrentType = type;
@@ -79,7 +79,7 @@ public class FlexTypesCheck : IBrasanixCheck
             }
             finally
             {
-                _.RollBack();
+                sub.RollBack();
             }
         }
 

@@ -200,13 +200,13 @@ namespace Brasanix.Module.FamilyAudit.Checks {
                     "Формулы и привязки ведут себя непредсказуемо. " + string.Join(", ", dupes.Take(5)), Core.Severity.Warning);
 
             int junk = 0;
-            var immune = AuditSettings.Current;
+            var settings = AuditSettings.Current;
             foreach (var p in all) {
                 var name = p.Definition?.Name;
                 if (string.IsNullOrEmpty(name)) continue;
                 // Built-in, shared and immune-prefix parameters are never counted, whatever their
                 // values.
-                if (immune.HasImmunePrefix(name) || Params.IsBuiltIn(p) || p.IsShared) continue;
+                if (settings.HasImmunePrefix(name) || Params.IsBuiltIn(p) || p.IsShared) continue;
                 if (!string.IsNullOrEmpty(p.Formula) || p.IsDeterminedByFormula) continue;
                 // The parameter's own formula is excluded, so a parameter that only mentions
                 // itself still counts as unused.

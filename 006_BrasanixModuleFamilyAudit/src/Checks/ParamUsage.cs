@@ -9,7 +9,7 @@ using Brasanix.Module.FamilyAudit.Audit;
 namespace Brasanix.Module.FamilyAudit.Checks
 {
     /// <summary>
-    /// Насколько параметр держится в семействе — отсюда решают sys.params.unused.
+    /// Насколько параметр держится в семействе — отсюда решают fam.params.unused.
     /// <para>«Не окрашен у единственного типа» ничего не говорит о параметре: тут окрашены у трёх из пяти
     /// и формулами завязаны остальные, тут не окрашен никогда. У семейства с одним типом это разница
     /// между профилем и обломком, и становиться на неё нельзя — нужно знать, держит ли параметр что-то.
@@ -123,10 +123,10 @@ namespace Brasanix.Module.FamilyAudit.Checks
                 foreach (string raw in header.Split(','))
                 {
                     string name = raw.Trim();
-                    int folder = name.IndexOf("##", StringComparison.Ordinal);
+                    int separator = name.IndexOf("##", StringComparison.Ordinal);
                     // The check is > 0 rather than >= 0: a column starting with "##" keeps its
                     // full text, which then matches no parameter.
-                    if (folder > 0) name = name.Substring(0, folder);
+                    if (separator > 0) name = name.Substring(0, separator);
                     if (name.Length == 0) continue;
                     Hold(uses, name, "колонка каталога типоразмеров");
                 }

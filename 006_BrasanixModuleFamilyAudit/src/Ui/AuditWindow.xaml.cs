@@ -335,14 +335,14 @@ namespace Brasanix.Module.FamilyAudit.Ui
             // The group is inverted on purpose: with "Есть одинаковые" off every finding gets its
             // own entry, and with it on, findings of the same check with the same message collapse
             // into one entry.
-            bool merge = !(GroupSame.IsChecked == true);
-            List<FindingGroupRow> groups = merge
+            bool separate = !(GroupSame.IsChecked == true);
+            List<FindingGroupRow> groups = separate
                 ? rows.Select(r => new FindingGroupRow(r.CheckId, r.Finding.CheckTitle, r.Message, new[] { r })).ToList()
                 : rows.GroupBy(r => r.CheckId + "\n" + r.Message)
                     .Select(g => new FindingGroupRow(g.First().CheckId, g.First().Finding.CheckTitle, g.First().Message, g))
                     .ToList();
 
-            if (!merge)
+            if (!separate)
             {
                 // Expansion is restored only in grouped mode. Single-finding entries are rebuilt
                 // on every filter pass, so anything opened among them closes each time.
