@@ -22,10 +22,9 @@ public class TypeValuesCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
-        // Application is the UIApplication despite the variable name; it is passed as the owner
-        // source for the window below.
-        var uiDoc = commandData?.Application;
-        var doc = uiDoc?.ActiveUIDocument?.Document;
+        // The application is passed as the owner source for the window below.
+        var uiApp = commandData?.Application;
+        var doc = uiApp?.ActiveUIDocument?.Document;
         // A null command data, application or active document all end here as a cancel, not a
         // failure.
         if (doc == null)
@@ -60,7 +59,7 @@ public class TypeValuesCommand : IExternalCommand
         {
             var window = new TypeValuesWindow(doc);
             BrasanixTheme.Register(window.Resources);
-            RevitWindow.SetOwner(window, uiDoc);
+            RevitWindow.SetOwner(window, uiApp);
             window.ShowDialog();
             // Closing without applying reports Cancelled, so Revit treats the run as having
             // changed nothing.

@@ -174,7 +174,7 @@ public static class TypeValuesWrite
                 // Renaming acts on the current type, so it must follow the assignment above; later
                 // changes still apply to the same type under its new name.
                 try { fm.RenameCurrentType(c.Now); }
-                catch (Exception ex) { reasons[c.Param] = Say(ex); }
+                catch (Exception ex) { reasons[c.Param] = ReasonOf(ex); }
                 continue;
             }
             Put(doc, fm, byName, c, reasons);
@@ -191,7 +191,7 @@ public static class TypeValuesWrite
         var parameter = BrasanixFamilyRead.Find(fm, change.Param);
         if (parameter is null) { reasons[change.Param] = "Параметра больше нет в семействе"; return; }
         try { Set(doc, fm, parameter, info, change.Now); }
-        catch (Exception ex) { reasons[change.Param] = Say(ex); }
+        catch (Exception ex) { reasons[change.Param] = ReasonOf(ex); }
     }
 
     private static void Set(Document doc, FamilyManager fm, FamilyParameter parameter, TypeParam info, string text)
@@ -274,7 +274,7 @@ public static class TypeValuesWrite
         _ => $"Brasanix: значения типоразмера {(item.Name.Length > 0 ? item.Name : "без имени")}"
     };
 
-    private static string Say(Exception ex)
+    private static string ReasonOf(Exception ex)
     {
         var text = (ex?.Message ?? string.Empty).Trim();
         int cut = text.IndexOf('\n');

@@ -292,7 +292,7 @@ public partial class TypeValuesWindow
     private void Sheet_LeftDown(object sender, MouseButtonEventArgs e)
     {
         if (CellUnder(e.OriginalSource as DependencyObject) is not DataGridCell cell
-            || (cell as FrameworkElement)?.DataContext is not TypeRow row)
+            || cell.DataContext is not TypeRow row)
         {
             return;
         }

@@ -19,7 +19,7 @@ public partial class TypeValuesWindow : IBrasanixSheet
     private void Sheet_RightDown(object sender, MouseButtonEventArgs e)
     {
         if (CellUnder(e.OriginalSource as DependencyObject) is not DataGridCell cell
-            || (cell as FrameworkElement)?.DataContext is not TypeRow row)
+            || cell.DataContext is not TypeRow row)
         {
             Sheet.ContextMenu = null;
             return;
