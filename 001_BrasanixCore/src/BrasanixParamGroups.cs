@@ -127,9 +127,9 @@ namespace Brasanix.Core
             if (key != null && Rank.TryGetValue(key, out int a)) return a;
 
             // A passed label avoids a second lookup of the caption.
-            string armed = label ?? LabelOf(def);
+            string caption = label ?? LabelOf(def);
             // Unknown sections get int.MaxValue and sort after all known ones.
-            return armed != null && Rank.TryGetValue(armed, out int b) ? b : int.MaxValue;
+            return caption != null && Rank.TryGetValue(caption, out int b) ? b : int.MaxValue;
         }
     }
 }

@@ -14,8 +14,7 @@ public sealed class NotVisibleConverter : IValueConverter
     {
         // Anything but a boxed true, including null or a non-bool, counts as false and gives
         // Visible.
-        bool flag = value is true;
-        return flag ? Visibility.Collapsed : Visibility.Visible;
+        return value is true ? Visibility.Collapsed : Visibility.Visible;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -33,14 +32,12 @@ public sealed class NotBoolConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // A null or non-bool value is treated as false, so it converts to true.
-        bool flag = value is true;
-        return !flag;
+        return value is not true;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        bool flag = value is true;
-        return !flag;
+        return value is not true;
     }
 }
 

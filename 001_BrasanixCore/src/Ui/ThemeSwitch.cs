@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using ID = System.Windows.Automation.AutomationProperties;
 
 namespace Brasanix.Core.Ui;
 
@@ -50,6 +49,6 @@ public class ThemeSwitch : Button
         // The tooltip holds the target theme on the first line and the current mode in lower case
         // on the second.
         ToolTip = $"{goal}\nСейчас: {BrasanixTheme.ModeName(BrasanixTheme.Mode).ToLowerInvariant()}";
-        ID.SetName(this, goal);
+        AutomationProperties.SetName(this, goal);
     }
 }
