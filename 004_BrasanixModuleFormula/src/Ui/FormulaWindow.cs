@@ -1247,7 +1247,7 @@ public partial class FormulaWindow : Window
                 // The k-th chosen key is compared with the k-th key column in order; when there
                 // are more keys than columns, no row can match.
                 if (k >= keys.Count) { ok = false; break; }
-                ok = SameNumber(keys[k].Values.ElementAtOrDefault(r), Display(used[k].Param));
+                ok = SameNumber(keys[k].Values.ElementAtOrDefault(r), DisplayedNumber(used[k].Param));
             }
             if (ok) return r;
         }
@@ -1256,7 +1256,7 @@ public partial class FormulaWindow : Window
 
     /// <summary>Текущее значение параметра из семейства — то, на чём Revit будет искать. Берётся отображением,
     /// чтобы совпало с тем, что показано в карточке; нечисловое — null, по нему в таблице не сравнивают.</summary>
-    private double? Display(string param)
+    private double? DisplayedNumber(string param)
     {
         var p = _snap.Find(param);
         if (p == null) return null;

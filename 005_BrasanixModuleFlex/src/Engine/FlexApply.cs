@@ -111,7 +111,7 @@ namespace Brasanix.Module.Flex.Engine
         {
             ApplyResult result = new ApplyResult { Name = info.Name, Value = value };
             // Only numeric kinds are committed with honor set; text and Yes/No writes are not.
-            FlexOutcome outcome = FlexEngine.Commit(doc, Title(info, value), () => Write(fm, parameter, info, value), honor: Dimensional(info));
+            FlexOutcome outcome = FlexEngine.Commit(doc, Title(info, value), () => Write(fm, parameter, info, value), honor: Numeric(info));
             result.Broken = outcome.Broken;
             result.Reason = outcome.Reason;
             result.Milliseconds = outcome.Milliseconds;
@@ -122,7 +122,7 @@ namespace Brasanix.Module.Flex.Engine
         /// <summary>
         /// Whether a pick of this kind is held to the probe's own check: every numeric kind is.
         /// </summary>
-        private static bool Dimensional(FlexParam info)
+        private static bool Numeric(FlexParam info)
         {
             if (BrasanixParamKinds.IsNumeric(info.Kind))
             {

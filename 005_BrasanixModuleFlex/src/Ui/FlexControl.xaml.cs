@@ -235,14 +235,14 @@ namespace Brasanix.Module.Flex.Ui
         }
 
         /// <summary>
-        ///     Раз в гудок базы проверяем, видна ли панель. Скрыли — возвращаем семейство как в файле;
+        ///     На каждом Idling проверяем, видна ли панель. Скрыли — возвращаем семейство как в файле;
         ///     показали — начинаем пробу.
         /// </summary>
         public void Tick(UIApplication app)
         {
             if (app == null) return;
 
-            // Гудок звонит часто — проверять чаще раза в 250 мс незачем.
+            // Idling приходит часто — проверять чаще раза в 250 мс незачем.
             if ((DateTime.UtcNow - _ticked).TotalMilliseconds < 250) return;
             _ticked = DateTime.UtcNow;
 
@@ -526,7 +526,7 @@ namespace Brasanix.Module.Flex.Ui
             if (done == null || done.Count == 0) return;
 
             var byName = _params.ToDictionary(r => r.Name, r => r, StringComparer.Ordinal);
-            ApplyResult lastBad = null;
+            ApplyResult reported = null;
 
             foreach (var result in done)
             {
@@ -536,11 +536,11 @@ namespace Brasanix.Module.Flex.Ui
                 row.IsWaiting = false;
                 // The status reports the last broken result if any. Otherwise it reports the first
                 // result that rebuilt.
-                if (result.Broken) { Break(row, result); lastBad = result; }
+                if (result.Broken) { Break(row, result); reported = result; }
                 else
                 {
                     Fix(row, result);
-                    if (lastBad == null) lastBad = result;
+                    if (reported == null) reported = result;
                 }
             }
 
@@ -548,9 +548,9 @@ namespace Brasanix.Module.Flex.Ui
             Threshold(done.Max(r => r.Milliseconds));
             RefreshFormulas(fresh);
 
-            if (lastBad != null && lastBad.Broken) Status("err", "геометрия не перестраивается на " + Number(lastBad) + ": " + lastBad.Reason);
-            else if (lastBad != null && lastBad.VisibilityChanges > 0) Status("ok", "форм сменили видимость: " + lastBad.VisibilityChanges + " — в редакторе это видно при включённом «Просмотре видимости»");
-            else if (lastBad != null) Status(_heavy ? "warn" : "ok", _heavy ? "перестроение " + lastBad.Milliseconds + " мс — применяю по отпусканию" : "перестроено за " + lastBad.Milliseconds + " мс");
+            if (reported != null && reported.Broken) Status("err", "геометрия не перестраивается на " + Number(reported) + ": " + reported.Reason);
+            else if (reported != null && reported.VisibilityChanges > 0) Status("ok", "форм сменили видимость: " + reported.VisibilityChanges + " — в редакторе это видно при включённом «Просмотре видимости»");
+            else if (reported != null) Status(_heavy ? "warn" : "ok", _heavy ? "перестроение " + reported.Milliseconds + " мс — применяю по отпусканию" : "перестроено за " + reported.Milliseconds + " мс");
 
             ShowChanged();
         }
@@ -1214,11 +1214,11 @@ namespace Brasanix.Module.Flex.Ui
             try
             {
                 var before = FlexConfig.Current;
-                var vm = new FlexSettingsWindow(before.Clone());
-                RevitWindow.SetOwner(vm, _app);
-                if (vm.ShowDialog() != true) return;
+                var window = new FlexSettingsWindow(before.Clone());
+                RevitWindow.SetOwner(window, _app);
+                if (window.ShowDialog() != true) return;
 
-                var next = vm.Result;
+                var next = window.Result;
                 // Only a change to the bound factors invalidates the remembered bounds. Other
                 // settings keep them.
                 var byRule = Math.Abs(before.LoFactor - next.LoFactor) > 1e-9 || Math.Abs(before.HiFactor - next.HiFactor) > 1e-9;

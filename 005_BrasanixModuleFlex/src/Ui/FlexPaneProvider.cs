@@ -1,5 +1,4 @@
 using Autodesk.Revit.UI;
-using System.Windows;
 
 namespace Brasanix.Module.Flex.Ui {
 
@@ -12,8 +11,7 @@ namespace Brasanix.Module.Flex.Ui {
         public FlexControl Control { get; }
 
         public void SetupDockablePane(DockablePaneProviderData data) {
-            // Revit needs a FrameworkElement, so the control is cast to one.
-            data.FrameworkElement = (FrameworkElement)Control;
+            data.FrameworkElement = Control;
             // The pane stays hidden until it is shown explicitly.
             data.VisibleByDefault = false;
             // The pane opens as a tab behind the Project Browser.

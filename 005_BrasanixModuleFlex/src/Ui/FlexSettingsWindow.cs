@@ -20,16 +20,16 @@ namespace Brasanix.Module.Flex.Ui {
 
         private readonly FlexConfig _config;
         private bool _ready;
-        private static FlexConfig _fresh;
+        private static FlexConfig _defaults;
 
         public FlexSettingsWindow(FlexConfig config) {
             InitializeComponent();
             BrasanixTheme.Register(Resources);
             // A null config is replaced by defaults, so Result is never null.
             _config = config ?? new FlexConfig();
-            // Show ends with _ready true, so the line after it is repeated only for clarity. The
+            // Fill ends with _ready true, so the line after it is repeated only for clarity. The
             // first preview comes from the explicit Refresh below, not from TextChanged.
-            Show(_config);
+            Fill(_config);
             _ready = true;
             StatusVersion.Text = "Brasanix " + Version();
             Refresh();
@@ -37,7 +37,7 @@ namespace Brasanix.Module.Flex.Ui {
 
         public FlexConfig Result { get { return _config; } }
 
-        private void Show(FlexConfig config) {
+        private void Fill(FlexConfig config) {
             // Setting the TextBoxes raises Field_Changed. The flag keeps that from refreshing
             // against half-filled fields.
             _ready = false;
@@ -66,8 +66,8 @@ namespace Brasanix.Module.Flex.Ui {
                              + FlexNumber.Text(zoneLo) + "–" + FlexNumber.Text(zoneHi) + " мм";
                 // The reset buttons are enabled only when a factor differs from the defaults by
                 // more than 1e-9.
-                bool custom = Math.Abs(lo - Fresh.LoFactor) > 1e-9
-                           || Math.Abs(hi - Fresh.HiFactor) > 1e-9;
+                bool custom = Math.Abs(lo - Defaults.LoFactor) > 1e-9
+                           || Math.Abs(hi - Defaults.HiFactor) > 1e-9;
                 ResetTop.IsEnabled = custom;
                 ResetBottom.IsEnabled = custom;
             } catch (Exception e) {
@@ -79,15 +79,15 @@ namespace Brasanix.Module.Flex.Ui {
         /// The defaults are built once and shared by all windows. They serve both for resetting and
         /// for the "custom" check.
         /// </summary>
-        private static FlexConfig Fresh {
-            get { return _fresh ?? (_fresh = new FlexConfig()); }
+        private static FlexConfig Defaults {
+            get { return _defaults ?? (_defaults = new FlexConfig()); }
         }
 
         private void Defaults_Click(object sender, RoutedEventArgs e) {
             // Setting Text already triggers Refresh through Field_Changed once _ready is true. The
             // explicit call also covers text that has not changed.
-            LoFactor.Text = Text(Fresh.LoFactor);
-            HiFactor.Text = Text(Fresh.HiFactor);
+            LoFactor.Text = Text(Defaults.LoFactor);
+            HiFactor.Text = Text(Defaults.HiFactor);
             Refresh();
             StatusNote.Text = "Вернулось предложенное значение";
         }
