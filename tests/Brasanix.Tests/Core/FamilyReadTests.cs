@@ -5,7 +5,7 @@ using Brasanix.Core;
 
 namespace Brasanix.Tests.Core;
 
-/// <summary>Чтение параметров, типов, разделов и единиц семейства (общее для 004–007).</summary>
+/// <summary>Чтение параметров, типов, разделов и единиц семейства (общее для Formula, Flex, FamilyAudit и TypeValues).</summary>
 public class FamilyReadTests
 {
     static FamilyManager Family(out Document doc)
