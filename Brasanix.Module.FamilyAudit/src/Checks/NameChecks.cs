@@ -55,7 +55,7 @@ public class TypeNamesCheck : IBrasanixCheck
         var s = AuditSettings.Current;
         // Символы сверяются, только когда типы наследуют правила семейства: своего набора у типов нет.
         string forbidden = s.TypeNamesInherit ? s.ForbiddenChars : null;
-        foreach (var type in ctx.Document.FamilyManager.Types.Cast<FamilyType>().Where(t => !string.IsNullOrEmpty(t.Name)))
+        foreach (var type in BrasanixFamilyRead.Types(ctx.Document.FamilyManager))
         {
             var problems = Names.Problems(type.Name, s.EffectiveTypeNameLength, forbidden, s);
             string clean = Names.ApplyRules(type.Name, problems.Where(p => p.Rule != null).Select(p => p.Rule).ToList());
@@ -182,7 +182,7 @@ public class MixedAlphabetCheck : IBrasanixCheck
             }
         }
 
-        foreach (var type in ctx.Document.FamilyManager.Types.Cast<FamilyType>().Where(t => !string.IsNullOrEmpty(t.Name)))
+        foreach (var type in BrasanixFamilyRead.Types(ctx.Document.FamilyManager))
         {
             var words = Names.MixedWords(type.Name, s);
             var rules = words.Where(w => w.Fixed != null).Select(w => Names.ReplaceRule(w.Word, w.Fixed)).ToList();

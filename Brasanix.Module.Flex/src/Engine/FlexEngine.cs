@@ -327,8 +327,7 @@ namespace Brasanix.Module.Flex.Engine
             }
 
             // Nameless types are left out, as in the browser, and the order is the browser's.
-            List<FamilyType> types = fm.Types.Cast<FamilyType>()
-                .Where(t => !string.IsNullOrEmpty(t.Name))
+            List<FamilyType> types = BrasanixFamilyRead.Types(fm)
                 .OrderBy(t => t.Name, TypeOrder.Instance)
                 .ToList();
             result.Total = types.Count;
