@@ -217,17 +217,18 @@ namespace Brasanix.Module.Formula.Engine
 
         private static Diag Separators(string f)
         {
-            // Only a comma between two digits counts as decimal, so "max(1, 5)" with a space is
-            // left alone while "1,5" is flagged.
-            var m = Regex.Match(f, @"\d,\d");
-            if (m.Success)
+            // Only a comma between two digits outside brackets counts as decimal: inside a call it
+            // may part arguments, so "if(a > 2,1,0)" is left alone while "1,5" is flagged.
+            int Depth(int i) => f.Take(i).Count(c => c == '(') - f.Take(i).Count(c => c == ')');
+            var m = Regex.Matches(f, @"\d,\d").Cast<Match>().FirstOrDefault(x => Depth(x.Index) == 0);
+            if (m != null)
                 return new Diag
                 {
                     Kind = DiagKind.Error,
                     Title = "Десятичная запятая",
                     Text = "В формулах Revit дробная часть отделяется точкой, а запятая разделяет аргументы. «1,5» он прочитает как два аргумента.",
                     Revit = RevitSyntax,
-                    FixLabel = "Заменить на точку", FixText = Regex.Replace(f, @"(\d),(\d)", "$1.$2"),
+                    FixLabel = "Заменить на точку", FixText = Regex.Replace(f, @"(\d),(\d)", x => Depth(x.Index) == 0 ? x.Groups[1].Value + "." + x.Groups[2].Value : x.Value),
                     Pos = m.Index + 1, Len = 1,
                 };
             int sc = f.IndexOf(';');

@@ -17,6 +17,7 @@ public class FormulaDiagnosticsTests
     [InlineData("Зазор", "Шрина + 100 мм", "Параметра «Шрина» в семействе нет", "[Ширина] + 100 мм")]
     [InlineData("Створки", "if(Ширина > 700 мм, 2, (1", "Не закрыта скобка", "if(Ширина > 700 мм, 2, (1))")]
     [InlineData("Зазор", "Ширина * 1,5", "Десятичная запятая", "Ширина * 1.5")]
+    [InlineData("Зазор", "Ширина * 1,5 + if(Петли,1,2)", "Десятичная запятая", "Ширина * 1.5 + if(Петли,1,2)")]
     [InlineData("Створки", "if(Петли; 2; 1)", "Точка с запятой", "if(Петли, 2, 1)")]
     [InlineData("Петли", "Ширина >= 700 мм", "Оператора «>=» в Revit нет", "not(Ширина < 700 мм)")]
     [InlineData("Петли", "Ширина <> 700 мм", "Оператора «<>» в Revit нет", "not(Ширина = 700 мм)")]
@@ -66,6 +67,10 @@ public class FormulaDiagnosticsTests
         Assert.Contains("Использует 1: Высота", d.Text);
         Assert.Contains("Голые числа Revit допишет как «мм»", d.Text);
     }
+
+    [Fact]
+    public void CommaBetweenArgumentsIsNoDecimalComma()
+        => Assert.Equal(DiagKind.Ok, Check("Створки", "if(Ширина > 700 мм,2,1)").Kind);
 
     [Fact]
     public void DependentsAreDirectUsersOnly()
