@@ -228,7 +228,7 @@ namespace Brasanix.Module.Formula.Engine
                     Title = "Десятичная запятая",
                     Text = "В формулах Revit дробная часть отделяется точкой, а запятая разделяет аргументы. «1,5» он прочитает как два аргумента.",
                     Revit = RevitSyntax,
-                    FixLabel = "Заменить на точку", FixText = Regex.Replace(f, @"(\d),(\d)", x => Depth(x.Index) == 0 ? x.Groups[1].Value + "." + x.Groups[2].Value : x.Value),
+                    FixLabel = "Заменить на точку", FixText = Regex.Replace(f, @"\d,\d", x => Depth(x.Index) == 0 ? x.Value.Replace(',', '.') : x.Value),
                     Pos = m.Index + 1, Len = 1,
                 };
             int sc = f.IndexOf(';');
